@@ -23,11 +23,12 @@ internal static class GameCatalog
     /// </summary>
     public static IReadOnlyList<IGameProfile> All { get; } =
     [
-        ProjectZomboidGame.Instance,
-        PalworldGame.Instance,
-        ValheimGame.Instance,
-        Arma3Game.Instance,
-        ArmaReforgerGame.Instance,
+        ProjectZomboidProfile.Instance,
+        PalworldProfile.Instance,
+        ValheimProfile.Instance,
+        Arma3Profile.Instance,
+        ReforgerProfile.Instance,
+        .. WorkshopCatalog.Profiles,
     ];
 
     // The game in effect. Defaults to Project Zomboid; Program starts the saved one.

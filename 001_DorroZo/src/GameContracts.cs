@@ -53,18 +53,6 @@ internal interface IGameConfigStore
     void Write(string text);
 }
 
-/// <summary>One screen a game offers.</summary>
-internal interface IGameFeature
-{
-    ScreenId Id { get; }
-    /// <summary>
-    /// Item gives this screen's GameScreen for a given game profile, and Open shows the screen in
-    /// the main window.
-    /// </summary>
-    GameScreen Item(IGameProfile game);
-    void Open(MainWindow window, IGameProfile game);
-}
-
 /// <summary>How a game's server is started.</summary>
 internal interface IGameLauncher
 {

@@ -123,7 +123,7 @@ public partial class MainWindow : FluentWindow
         {
             // A screenshot run pins the catalog to one fixed game before the components load, so
             // its captures do not depend on the game remembered from earlier runs.
-            GameCatalog.Use(GameCatalog.Resolve("project-zomboid"));
+            GameCatalog.Use(GameCatalog.Resolve("project-zomboid"), false);
         }
         InitializeComponent();
         ApplyWindowTitle();
@@ -781,7 +781,7 @@ public partial class MainWindow : FluentWindow
         }
         // The catalog changes first, because theme, title, pane and menu each read the current
         // game.
-        GameCatalog.Use(game, remember: true);
+        GameCatalog.Use(game, persist: true);
         AppTheme.ApplyCurrent(this);
         ApplyWindowTitle();
         RebuildPane();

@@ -9,6 +9,8 @@
  */
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace DorroZo;
 

@@ -7,6 +7,8 @@
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace DorroZo;
 
