@@ -10,7 +10,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
-using Solvirel.Core;
 
 namespace DorroZo;
 

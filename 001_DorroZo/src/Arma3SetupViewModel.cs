@@ -10,7 +10,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvirel.Core;
 
 namespace DorroZo;
 

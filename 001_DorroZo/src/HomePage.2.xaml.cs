@@ -5,10 +5,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using Solvirel.Core.Constants;
-using Solvirel.Core.Manifests;
-using Solvirel.Core.Services;
-using DorroZo.L10n;
 
 namespace DorroZo
 {

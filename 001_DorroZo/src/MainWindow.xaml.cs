@@ -18,7 +18,6 @@ using System.Windows.Forms;
 using System.Windows.Interop;
 using Wpf.Ui.Abstractions;
 using Wpf.Ui.Controls;
-using Solvirel.Core.Server;
 using UiButton = Wpf.Ui.Controls.Button;
 
 namespace DorroZo;

@@ -11,7 +11,6 @@ using System.IO.Compression;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvirel.Core;
 
 namespace DorroZo;
 

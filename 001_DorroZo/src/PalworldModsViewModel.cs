@@ -9,7 +9,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvirel.Core;
 using Forms = System.Windows.Forms;
 
 namespace DorroZo;

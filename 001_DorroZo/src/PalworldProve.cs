@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Solvirel.Games.Palworld;
 
 namespace DorroZo;
 

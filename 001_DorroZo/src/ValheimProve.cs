@@ -13,7 +13,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
-using Solvirel.Core;
 
 namespace DorroZo;
 

@@ -6,7 +6,6 @@
  * the first bad value. Only the folder check writes to _server directly. CopyFrom and CopyTo move
  * values between the bindable fields and the shared _server.
  */
-using Solvirel.Core;
 using System;
 using System.IO;
 using System.Linq;
