@@ -284,7 +284,7 @@ public partial class CommandsViewModel : ObservableObject
         NeedsUser = Selected.NeedsUser;
         NeedsCount = Selected.NeedsCount;
         HasPicker = Selected.Picker != CommandPicker.None;
-        FilterHint = Selected.Picker == CommandPicker.Vehicles ? "Filter vehicles" : "Filter items";
+        FilterHint = Selected.Picker == CommandPicker.Vehicle ? "Filter vehicles" : "Filter items";
 
         if (Selected.Picker == CommandPicker.None)
         {
@@ -296,7 +296,7 @@ public partial class CommandsViewModel : ObservableObject
         {
             // The list is fetched again each time a picker command is selected, and an empty
             // result is read as a missing script folder.
-            _loaded = Selected.Picker == CommandPicker.Vehicles ? ServerCommands.Vehicles() : ServerCommands.Items();
+            _loaded = Selected.Picker == CommandPicker.Vehicle ? ServerCommands.Vehicles() : ServerCommands.Items();
             // Filtering can run UpdateStatus before _pickerNote holds the new note, which is why
             // UpdateStatus runs again at the end.
             ApplyFilter();
@@ -359,7 +359,7 @@ public partial class CommandsViewModel : ObservableObject
     {
         // Without a pick, the id falls back to a placeholder for the picker kind, so the line
         // stays complete for editing.
-        var id = SelectedChoice?.Id ?? (command.Picker == CommandPicker.Vehicles ? "Base.Vehicle" : "Base.Item");
+        var id = SelectedChoice?.Id ?? (command.Picker == CommandPicker.Vehicle ? "Base.Vehicle" : "Base.Item");
         // Count text is trimmed and clamped to 0..10000, and text that is not a whole number gives
         // 1. For example, " 25 " gives 25, "-3" gives 0, "50000" gives 10000 and "ten" gives 1.
         var count = int.TryParse(CountText.Trim(), out var n) ? Math.Clamp(n, 0, 10000) : 1;
