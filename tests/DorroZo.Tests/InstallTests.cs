@@ -1,0 +1,59 @@
+using System.Runtime.CompilerServices;
+using DorroZo;
+using Xunit;
+
+namespace DorroZo.Tests;
+
+public class InstallTests
+{
+    private sealed class Collect<T> : IProgress<T>
+    {
+        public List<T> Items { get; } = [];
+        public void Report(T value) => Items.Add(value);
+    }
+
+    private static string Stub([CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs/steamcmd/steamcmd"));
+
+    [Fact]
+    public async Task InstallRunsSteamCmdAndReportsItsProgress()
+    {
+        var state = new SetupState { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), MemoryGb = 6 };
+        Directory.CreateDirectory(state.SteamCmdDir);
+        File.Copy(Stub(), Path.Combine(state.SteamCmdDir, "steamcmd"));
+        var log = new Collect<string>();
+        var gauge = new Collect<InstallSignal>();
+
+        await new ServerInstaller().InstallServerAsync(state, log, CancellationToken.None, gauge);
+
+        Assert.Contains(gauge.Items, s => s.Percent == 50 && s.BytesDone == 512 && s.BytesTotal == 1024);
+        Assert.Equal(100, gauge.Items[^1].Percent);
+        new ServerInstaller().PatchMemory(state, log);
+        Assert.Contains("-Xmx6g", File.ReadAllText(Path.Combine(state.ServerDir, "StartServer64.bat")));
+    }
+
+    [Fact]
+    public void SavedSetupComesBackFromItsInstallFolder()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N"));
+        ServerInstaller.Save(new SetupState { InstallRoot = root, ServerName = "north", GamePort = 17000 });
+
+        var loaded = ServerInstaller.Load(root);
+
+        Assert.Equal(("north", 17000), (loaded!.ServerName, loaded.GamePort));
+        Assert.Null(ServerInstaller.Load(root + "-missing"));
+    }
+
+    [Fact]
+    public void BootFinishesOnlyOnTheStartedLine()
+    {
+        var boot = new ServerBootProgress();
+
+        Assert.True(boot.Observe("LOG  : General > LuaManager loading", out var status, out var percent, out _));
+        Assert.False(boot.Finished);
+        Assert.False(boot.Observe("LOG  : General > LuaManager again", out _, out _, out _));
+        Assert.True(boot.Observe("*** SERVER STARTED ***", out status, out percent, out _));
+        Assert.True(boot.Finished);
+        Assert.Equal(100, percent);
+    }
+}
