@@ -200,7 +200,7 @@ internal sealed class ReforgerProfile : IGameProfile
 
         /// <summary>
         /// The new text is written to disk first; only then is ReadConfig given the server, and
-        /// WriteFiles regenerates the other files with overwriteConfig false, which leaves the
+        /// WriteFiles regenerates the other files without remembering the root; WriteConfig edits the
         /// just-written config.json in place.
         /// </summary>
         public void Write(string text)
@@ -215,7 +215,7 @@ internal sealed class ReforgerProfile : IGameProfile
             Directory.CreateDirectory(server.InstallRoot);
             File.WriteAllText(server.ConfigPath, text);
             ReforgerInstaller.ReadConfig(server);
-            ReforgerInstaller.WriteFiles(server, overwriteConfig: false);
+            ReforgerInstaller.WriteFiles(server, false);
         }
     }
 
@@ -227,7 +227,7 @@ internal sealed class ReforgerProfile : IGameProfile
         /// name and help text.
         /// </summary>
         public IReadOnlyList<CatalogSetting> Entries { get; } = ReforgerInstaller.Fields
-            .Select(field => new CatalogSetting { Category = field.Category, Key = field.Name, Description = field.Help })
+            .Select(field => new CatalogSetting { Category = field.Group, Key = field.Key, Description = field.Label })
             .ToList();
 
         public string Describe(string key)
@@ -236,9 +236,9 @@ internal sealed class ReforgerProfile : IGameProfile
             {
                 // The match ignores case and the first match wins; an unknown key returns the key
                 // itself, so the caller always gets a string back.
-                if (field.Name.Equals(key, StringComparison.OrdinalIgnoreCase))
+                if (field.Key.Equals(key, StringComparison.OrdinalIgnoreCase))
                 {
-                    return field.Help;
+                    return field.Label;
                 }
             }
             return key;

@@ -158,7 +158,7 @@ internal static class ReforgerProve
             var sidecar = Path.Combine(install, "prove.solvirel");
             // ReadZip joins the text of every entry so the checks can search the whole bundle for
             // both passwords and the game identifier.
-            ReforgerTransfer.Export(server, sidecar, false);
+            ReforgerTransfer.Export(server, sidecar, false, null);
             var bundle = ReadZip(sidecar);
             Note("export has no join password", !bundle.Contains("prove-join-secret", StringComparison.Ordinal));
             Note("export has no admin password", !bundle.Contains("prove-admin-secret", StringComparison.Ordinal));

@@ -149,7 +149,7 @@ public partial class ReforgerSettingsViewModel : ObservableObject
         Scenarios = [.. ReforgerScenarios.Official.Select(item => new ReforgerScenarioChoice
         {
             Id = item.Id,
-            Label = item.Label,
+            Label = item.Name,
         })];
         // The only two values Load ever puts into Branch.
         Branches =

@@ -202,9 +202,9 @@ internal static class ReforgerTransfer
         foreach (var field in ReforgerInstaller.Fields) {
             // For example, categories {"Network"} keeps only fields whose Section is "Network". A
             // null or empty collection keeps all fields.
-            if (categories != null && categories.Count > 0 && !categories.Contains(field.Section)) continue;
+            if (categories != null && categories.Count > 0 && !categories.Contains(field.Group)) continue;
             if (field.Secret && !includePasswords) continue;
-            changes.Add(new StoredChange { Section = field.Section, Key = field.Key, Value = ReforgerInstaller.ReadValue(server, field.Key) });
+            changes.Add(new StoredChange { Section = field.Group, Key = field.Key, Value = ReforgerInstaller.ReadValue(server, field.Key) });
         }
         return changes;
     }

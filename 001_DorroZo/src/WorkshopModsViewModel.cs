@@ -83,7 +83,7 @@ internal partial class WorkshopModsViewModel : ObservableObject
             // Progress<string> posts each line back to the context it was created on, here the UI
             // thread, so Status can be set safely.
             await WorkshopFiles.DownloadWorkshopAsync(_game.Spec, server, [id],
-                new Progress<string>(line => Status = line));
+                new Progress<string>(line => Status = line), CancellationToken.None);
             WorkshopFiles.Save(_game.Spec, server);
             // The input box is cleared only on success, so after a failure the user can retry with
             // the same text.
@@ -128,7 +128,7 @@ internal partial class WorkshopModsViewModel : ObservableObject
         {
             try
             {
-                var (updated, _, title) = await WorkshopFiles.DetailsAsync(id);
+                var (updated, _, title) = await WorkshopFiles.DetailsAsync(id, CancellationToken.None);
                 var folder = WorkshopFiles.LocalWorkshopFolder(server, _game.Spec.WorkshopAppId, id);
                 // A null folder means no local copy was found, so there is nothing to compare
                 // against.
@@ -170,7 +170,7 @@ internal partial class WorkshopModsViewModel : ObservableObject
         {
             try
             {
-                var (_, required, _) = await WorkshopFiles.DetailsAsync(id);
+                var (_, required, _) = await WorkshopFiles.DetailsAsync(id, CancellationToken.None);
                 foreach (var child in required)
                     if (!server.WorkshopIds.Contains(child))
                         missing.Add(child);
@@ -202,7 +202,7 @@ internal partial class WorkshopModsViewModel : ObservableObject
         try
         {
             await WorkshopFiles.DownloadWorkshopAsync(_game.Spec, server, missing,
-                new Progress<string>(line => Status = line));
+                new Progress<string>(line => Status = line), CancellationToken.None);
         }
         catch (Exception ex)
         {

@@ -28,7 +28,7 @@ internal static class WikiSettings
     /// KeyNotFoundException, TryGetValue returns false instead, and a null key throws
     /// ArgumentNullException.
     /// </summary>
-    public static readonly Dictionary<string, (string Default, string Description)> Ini 
+    public static readonly Dictionary<string, (string Usual, string Text)> Ini 
         = new(StringComparer.OrdinalIgnoreCase)
     {
         ["PVP"] = ("true", "Players can hurt and kill other players"),
@@ -158,7 +158,7 @@ internal static class WikiSettings
     /// literal quote characters, such as LootItemRemovalList's two-character "\"\"". Code that
     /// compares or splits these values sees the quotes.
     /// </summary>
-    public static readonly Dictionary<string, (string Default, string Description)> Lua 
+    public static readonly Dictionary<string, (string Usual, string Text)> Lua 
         = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Zombies"] = ("4", "Changing this also sets the \"Population Multiplier\" in Advanced Zombie Options. Default = Normal 1 = Insane 2 = Very High 3 = High 4 = Normal 5 = Low 6 = None"),
