@@ -176,7 +176,7 @@ public sealed partial class ModsViewModel : ObservableObject
             WriteToIni,
             DialogOwner,
             OwnerHandle ,
-            applyLabel: "Add selected to this server");
+            addLabel: "Add selected to this server");
     }
 
     [RelayCommand]

@@ -163,7 +163,7 @@ static class ClientTweaks
         return null;
     }
 
-    private static IEnumerable<string> SteamLibraryRoots()
+    internal static IEnumerable<string> SteamLibraryRoots()
     {
         // Case-insensitive set drops duplicates that the registry views and keys can return.
         var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
