@@ -224,7 +224,7 @@ internal static class ReforgerTransfer
         foreach (var item in Path.GetInvalidFileNameChars()) safe = safe.Replace(item, '-');
         return Path.Combine(server.InstallRoot, "presets", safe + ".json");
     }
-    private static void CopyTree(string source, string dest)
+    internal static void CopyTree(string source, string dest)
     {
         if (!Directory.Exists(source)) return;
         foreach (var path in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)) {
@@ -234,16 +234,16 @@ internal static class ReforgerTransfer
             Directory.CreateDirectory(Path.GetDirectoryName(target)!); File.Copy(path, target, true);
         }
     }
-    private static void CopyFile(string source, string dest) { if (File.Exists(source)) { Directory.CreateDirectory(Path.GetDirectoryName(dest)!); File.Copy(source, dest, true); } }
+    internal static void CopyFile(string source, string dest) { if (File.Exists(source)) { Directory.CreateDirectory(Path.GetDirectoryName(dest)!); File.Copy(source, dest, true); } }
     /// <summary>
     /// Disposing the writer flushes the text into the entry before the entry stream closes.
     /// </summary>
-    private static void WriteEntry(ZipArchive zip, string name, string text) { using var stream = zip.CreateEntry(name).Open(); using var writer = new StreamWriter(stream); writer.Write(text); }
-    private static string ReadText(ZipArchiveEntry entry) { using var stream = entry.Open(); using var reader = new StreamReader(stream); return reader.ReadToEnd(); }
-    private static string Hidden(string value) => value.Length == 0 ? "(blank)" : "(set)";
+    internal static void WriteEntry(ZipArchive zip, string name, string text) { using var stream = zip.CreateEntry(name).Open(); using var writer = new StreamWriter(stream); writer.Write(text); }
+    internal static string ReadText(ZipArchiveEntry entry) { using var stream = entry.Open(); using var reader = new StreamReader(stream); return reader.ReadToEnd(); }
+    internal static string Hidden(string value) => value.Length == 0 ? "(blank)" : "(set)";
     /// <summary>
     /// A 100-character value shows its first 80 characters plus "…".
     /// </summary>
-    private static string Short(string value) => value.Length <= 80 ? value : value[..80] + "…";
+    internal static string Short(string value) => value.Length <= 80 ? value : value[..80] + "…";
     private static JsonSerializerOptions Json() => new() { WriteIndented = true };
 }
