@@ -16,7 +16,7 @@ public sealed class StoreHit
     public string Namespace { get; init; } = "";
     public string Description { get; init; } = "";
     public long Downloads { get; init; }
-    public string Page { get; init; } = "";
+    public Uri? Page { get; init; }
 }
 
 /// <summary>One scenario the Reforger pickers offer.</summary>

@@ -29,4 +29,31 @@ public class ValheimTests
         Assert.True(ValheimTransfer.Undo(server));
         Assert.Equal(2466, server.Port);
     }
+
+    [Fact]
+    public void PackAndPluginZipsUnpackAndMissingDependenciesAreNamed()
+    {
+        var server = new ValheimServer { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")) };
+        Directory.CreateDirectory(server.InstallRoot);
+        var pack = Zip(server, "pack.zip", ("manifest.json", "{}"), ("BepInExPack_Valheim/winhttp.dll", ""), ("BepInExPack_Valheim/doorstop_config.ini", ""), ("BepInExPack_Valheim/BepInEx/core/BepInEx.dll", ""));
+        var mod = Zip(server, "mod.zip", ("manifest.json", "{\"version_number\": \"1.2.0\", \"dependencies\": [\"denikson-BepInExPack_Valheim-5.4.0\", \"Owner-Needed-1.0.0\"]}"), ("plugins/Mod.dll", ""));
+
+        ValheimModFiles.InstallPackZip(server, pack);
+        Assert.Equal(1, ValheimModFiles.InstallPluginZip(server, mod, "Azumatt-Mod"));
+
+        Assert.True(ValheimModFiles.PackInstalled(server));
+        Assert.Equal(("Azumatt", "Mod", "1.2.0"), Assert.Single(ValheimModFiles.InstalledPackages(server)));
+        Assert.Equal(["Owner-Needed"], ValheimModFiles.MissingDependencyNames(server).Result);
+        ValheimModFiles.RemoveInstalled(server, "Azumatt-Mod");
+        Assert.Empty(ValheimModFiles.PluginNames(server));
+    }
+
+    private static string Zip(ValheimServer server, string name, params (string Path, string Text)[] entries)
+    {
+        var path = Path.Combine(server.InstallRoot, name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (entry, text) in entries)
+            using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(text);
+        return path;
+    }
 }
