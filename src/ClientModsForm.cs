@@ -42,25 +42,27 @@ internal sealed class ClientModsForm : Form
     }
 
     /// <summary>
-    /// Downloads one Workshop item anonymously with SteamCMD, fetching SteamCMD first when it is
-    /// missing, and returns the item's folder.
+    /// Downloads one Workshop item of the game (Project Zomboid unless another app id is given)
+    /// anonymously with SteamCMD under installRoot (the shared one when null), fetching SteamCMD
+    /// first when it is missing, and returns the item's folder.
     /// </summary>
-    public static async Task<string> DownloadWorkshopAsync(string workshopId, IProgress<string> progress)
+    public static async Task<string> DownloadWorkshopAsync(string workshopId, IProgress<string> progress, int appId = WorkshopClient.GameAppId, string? installRoot = null)
     {
-        var setup = new SetupState { InstallRoot = Path.GetDirectoryName(WorkshopClient.SteamCmdDir)! };
+        var setup = new SetupState { InstallRoot = installRoot ?? Path.GetDirectoryName(WorkshopClient.SteamCmdDir)! };
         string exe = Path.Combine(setup.SteamCmdDir, "steamcmd.exe");
         if (!File.Exists(exe))
         {
             await new ServerInstaller().DownloadSteamCmdAsync(setup, progress, CancellationToken.None);
         }
-        var start = new ProcessStartInfo(exe, "+login anonymous +workshop_download_item " + WorkshopClient.GameAppId + " " + workshopId + " +quit")
+        var start = new ProcessStartInfo(exe, "+login anonymous +workshop_download_item " + appId + " " + workshopId + " +quit")
         {
             UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true, WorkingDirectory = setup.SteamCmdDir
         };
         using var process = Process.Start(start) ?? throw new InvalidOperationException("SteamCMD did not start.");
         while (await process.StandardOutput.ReadLineAsync() is { } line) progress.Report(line);
         await process.WaitForExitAsync();
-        return WorkshopClient.FindDownloaded(workshopId)
+        string folder = Path.Combine(setup.SteamCmdDir, "steamapps", "workshop", "content", appId.ToString(), workshopId);
+        return (Directory.Exists(folder) ? folder : null)
             ?? throw new InvalidOperationException("SteamCMD did not download workshop item " + workshopId + ".");
     }
 }
