@@ -217,7 +217,7 @@ public partial class MainWindow : FluentWindow
     /// </summary>
     public EditorPage? Editor { get; private set; }
 
-    public void ShowEditor(string ini, string tab)
+    public void ShowEditor(string ini, string? tab = null)
     {
         var page = new EditorPage();
         page.Open(ini, tab, this);
@@ -226,7 +226,7 @@ public partial class MainWindow : FluentWindow
         MarkActive(ScreenId.ServerSettings);
     }
 
-    public void ShowMods(string ini, string serverDir)
+    public void ShowMods(string ini, string serverDir = "")
     {
         // Replaces the kept list, so a later ShowFindMods or BackFromFind works on this server's
         // mods.
@@ -350,7 +350,7 @@ public partial class MainWindow : FluentWindow
         MarkActive(ScreenId.Mods);
     }
 
-    public void ShowInstallers(string serverDir)
+    public void ShowInstallers(string serverDir = "")
     {
         var page = new InstallersPage();
         // A fresh view model per open, bound to the given server folder and this window as dialog

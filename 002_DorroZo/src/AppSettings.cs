@@ -177,6 +177,9 @@ internal sealed class AppSettings
 
     public string UpdateUrl { get; set; } = "";
 
+    /// <summary>owner/name of the GitHub repository whose releases the PZO installers fetch; blank until set.</summary>
+    public string PzoReleaseRepo { get; set; } = "";
+
     /// <summary>
     /// Themes you have built in the Custom colours theme. Saved with the rest of your
     /// settings, so they come back on every launch.

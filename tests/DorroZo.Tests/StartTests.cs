@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using DorroZo;
 using Xunit;
 
@@ -5,11 +6,17 @@ namespace DorroZo.Tests;
 
 public class StartTests
 {
+    /// <summary>The app's data folder (LocalApplicationData) goes to a fresh temp folder for the whole run.</summary>
+    [ModuleInitializer]
+    internal static void UseTempAppData()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+    }
+
     [Fact]
     public void SavedGameIdComesBackOnTheNextLoad()
     {
-        var home = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         var settings = AppSettings.Load();
         settings.GameId = "valheim";
         settings.Save();
