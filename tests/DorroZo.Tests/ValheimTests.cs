@@ -28,6 +28,10 @@ public class ValheimTests
 
         Assert.True(ValheimTransfer.Undo(server));
         Assert.Equal(2466, server.Port);
+        File.WriteAllText(Path.Combine(server.WorldsDir, "Dedicated.db"), "");
+        var backup = ValheimTransfer.BackupWorld(server);
+        Assert.True(File.Exists(Path.Combine(backup, "world", "Dedicated.db")) && File.Exists(Path.Combine(backup, "Start-Valheim.bat")));
+        Assert.Throws<InvalidDataException>(() => ValheimTransfer.ReadImport(server, server.StartBat));
     }
 
     [Fact]

@@ -1,0 +1,30 @@
+using DorroZo;
+using Xunit;
+
+namespace DorroZo.Tests;
+
+public class PalworldTests
+{
+    [Fact]
+    public void ActiveListTurnsOnTheWorkshopPackageAndPaksAreListed()
+    {
+        var server = new PalworldServer { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")) };
+        var package = Path.Combine(PalworldModFiles.WorkshopDir(server), "3456");
+        Directory.CreateDirectory(package);
+        File.WriteAllText(Path.Combine(package, "Info.json"), "{\"ModName\": \"Fast Travel\", \"PackageName\": \"FastTravel\", \"InstallRule\": [ { \"IsServer\": true } ]}");
+        var pak = Path.Combine(server.InstallRoot, "Better_P.pak");
+        File.WriteAllText(pak, "");
+        PalworldModFiles.CopyPakFiles([pak], PalworldModFiles.PakDir(server));
+        var path = PalworldModFiles.SettingsPath(server);
+        PalworldModFiles.SetValue(path, "WorkshopRootDir", "");
+        PalworldModFiles.WriteSettings(path, true, ["FastTravel"]);
+
+        var rows = PalworldModFiles.ScanServer(server);
+
+        Assert.Equal((true, "FastTravel"), (PalworldModFiles.ReadSettings(path).Enabled, Assert.Single(PalworldModFiles.ReadSettings(path).Names)));
+        Assert.Collection(rows,
+            row => Assert.Equal(("Fast Travel", "3456", true, true), (row.Title, row.WorkshopId, row.Enabled, row.ServerReady)),
+            row => Assert.Equal(("Better_P", "pak", false), (row.Title, row.Kind, row.CanToggle)));
+        Assert.Equal((false, 0), (PalworldModFiles.ReadSettings(Path.Combine(server.InstallRoot, "missing.ini")).Enabled, PalworldModFiles.ReadSettings(Path.Combine(server.InstallRoot, "missing.ini")).Names.Count));
+    }
+}
