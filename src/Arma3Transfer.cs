@@ -49,28 +49,39 @@ internal static class Arma3Transfer
     /// <summary>A null or empty categories collection exports every category.</summary>
     public static void Export(Arma3Server server, string path, bool includePasswords, IReadOnlyCollection<string>? categories)
     {
-        var changes = Changes(server, includePasswords, categories);
+        WriteArchive(path, Changes(server, includePasswords, categories), "arma3", includePasswords);
+    }
+
+    /// <summary>A .solvirel zip: the changes as settings.json, and manifest.json marked with the game.</summary>
+    internal static void WriteArchive(string path, List<StoredChange> changes, string game, bool includePasswords)
+    {
         if (File.Exists(path)) File.Delete(path);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         ReforgerTransfer.WriteEntry(zip, "settings.json", JsonSerializer.Serialize(changes, Json()));
         ReforgerTransfer.WriteEntry(zip, "manifest.json", JsonSerializer.Serialize(new ExportManifest
         {
-            GameBuild = 0, SolvirelVersion = "arma3", Exported = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
+            GameBuild = 0, SolvirelVersion = game, Exported = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
             Categories = changes.Select(change => change.Section ?? "").Distinct().ToList(), PasswordsIncluded = includePasswords
         }, Json()));
+    }
+
+    /// <summary>The changes of a .solvirel zip; a manifest of another game, or none, adds a warning.</summary>
+    internal static List<StoredChange> ReadArchive(string path, string game, string gameName, List<string> warnings)
+    {
+        using var zip = ZipFile.OpenRead(path);
+        var changes = JsonSerializer.Deserialize<List<StoredChange>>(ReforgerTransfer.ReadText(zip.GetEntry("settings.json")
+            ?? throw new InvalidDataException("The .solvirel file has no settings.json."))) ?? new();
+        var manifest = zip.GetEntry("manifest.json") is { } entry ? JsonSerializer.Deserialize<ExportManifest>(ReforgerTransfer.ReadText(entry)) : null;
+        if (manifest == null || !manifest.SolvirelVersion.Equals(game, StringComparison.OrdinalIgnoreCase))
+            warnings.Add("This file was not exported from " + gameName + ". Importing it can write the wrong settings.");
+        return changes;
     }
 
     /// <summary>The lines of an export that differ from the server; passwords show only as set or blank.</summary>
     public static ReforgerImportPreview ReadImport(Arma3Server server, string path)
     {
         var preview = new ReforgerImportPreview();
-        using var zip = ZipFile.OpenRead(path);
-        var changes = JsonSerializer.Deserialize<List<StoredChange>>(ReforgerTransfer.ReadText(zip.GetEntry("settings.json")
-            ?? throw new InvalidDataException("The .solvirel file has no settings.json."))) ?? new();
-        var manifest = zip.GetEntry("manifest.json") is { } entry ? JsonSerializer.Deserialize<ExportManifest>(ReforgerTransfer.ReadText(entry)) : null;
-        if (manifest == null || !manifest.SolvirelVersion.Equals("arma3", StringComparison.OrdinalIgnoreCase))
-            preview.Warnings.Add("This file was not exported from Arma 3. Importing it can write the wrong settings.");
-        foreach (var change in changes)
+        foreach (var change in ReadArchive(path, "arma3", "Arma 3", preview.Warnings))
         {
             var field = Arma3Installer.Fields.FirstOrDefault(item => item.Key.Equals(change.Key ?? "", StringComparison.OrdinalIgnoreCase));
             if (field.Key == null) continue;

@@ -6,7 +6,6 @@
  * and ApplyImport, which validates a copy first and snapshots the current files to
  * backups/last-import for Undo.
  */
-using System.IO.Compression;
 using System.Text.Json;
 
 namespace DorroZo;
@@ -56,28 +55,14 @@ internal static class ValheimTransfer
     /// <summary>A null or empty categories collection exports every group.</summary>
     public static void Export(ValheimServer server, string path, bool includePasswords, IReadOnlyCollection<string>? categories = null)
     {
-        var changes = Changes(server, includePasswords, categories);
-        if (File.Exists(path)) File.Delete(path);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        ReforgerTransfer.WriteEntry(zip, "settings.json", JsonSerializer.Serialize(changes, Json()));
-        ReforgerTransfer.WriteEntry(zip, "manifest.json", JsonSerializer.Serialize(new ExportManifest
-        {
-            GameBuild = 0, SolvirelVersion = "valheim", Exported = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
-            Categories = changes.Select(change => change.Section ?? "").Distinct().ToList(), PasswordsIncluded = includePasswords
-        }, Json()));
+        Arma3Transfer.WriteArchive(path, Changes(server, includePasswords, categories), "valheim", includePasswords);
     }
 
     /// <summary>The lines of an export that differ from the server; the password shows only as set or blank.</summary>
     public static ValheimImportPreview ReadImport(ValheimServer server, string path)
     {
         var preview = new ValheimImportPreview();
-        using var zip = ZipFile.OpenRead(path);
-        var changes = JsonSerializer.Deserialize<List<StoredChange>>(ReforgerTransfer.ReadText(zip.GetEntry("settings.json")
-            ?? throw new InvalidDataException("The .solvirel file has no settings.json."))) ?? new();
-        var manifest = zip.GetEntry("manifest.json") is { } entry ? JsonSerializer.Deserialize<ExportManifest>(ReforgerTransfer.ReadText(entry)) : null;
-        if (manifest == null || !manifest.SolvirelVersion.Equals("valheim", StringComparison.OrdinalIgnoreCase))
-            preview.Warnings.Add("This file was not exported from Valheim. Importing it can write the wrong settings.");
-        foreach (var change in changes)
+        foreach (var change in Arma3Transfer.ReadArchive(path, "valheim", "Valheim", preview.Warnings))
         {
             var field = ValheimSettings.Fields.FirstOrDefault(item => item.Key.Equals(change.Key ?? "", StringComparison.OrdinalIgnoreCase));
             if (field == null) continue;
