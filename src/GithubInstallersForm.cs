@@ -41,7 +41,7 @@ internal sealed class GithubInstallersForm : Form
         if (repo.Length == 0) throw new InvalidOperationException("Set PzoReleaseRepo (owner/name of the PZO GitHub repository) in the app settings first.");
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DorroZo");
-        using var doc = JsonDocument.Parse(await http.GetStringAsync("https://api.github.com/repos/" + repo + "/releases/latest"));
+        using var doc = JsonDocument.Parse(await http.GetStringAsync(WebHosts.GitHubApi + "/repos/" + repo + "/releases/latest"));
         var tag = doc.RootElement.GetProperty("tag_name").GetString() ?? "";
         foreach (var asset in doc.RootElement.GetProperty("assets").EnumerateArray())
             if (asset.GetProperty("name").GetString() == assetName) return (tag, asset.GetProperty("browser_download_url").GetString() ?? "");

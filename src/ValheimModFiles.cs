@@ -12,7 +12,6 @@ namespace DorroZo;
 
 internal static class ValheimModFiles
 {
-    private const string Api = "https://thunderstore.io/api/experimental/package/";
     private const string PackNamespace = "denikson";
     private const string PackName = "BepInExPack_Valheim";
     private static Task<JsonDocument>? _listing;
@@ -183,14 +182,14 @@ internal static class ValheimModFiles
     private static async Task<JsonDocument> ListingAsync()
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
-        await using var stream = await http.GetStreamAsync("https://thunderstore.io/c/valheim/api/v1/package/");
+        await using var stream = await http.GetStreamAsync(WebHosts.Thunderstore + "/c/valheim/api/v1/package/");
         return await JsonDocument.ParseAsync(stream);
     }
 
     private static async Task<(string Version, string Url)> LatestAsync(string ns, string name, CancellationToken cancel)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        using var doc = JsonDocument.Parse(await http.GetStringAsync(Api + Uri.EscapeDataString(ns) + "/" + Uri.EscapeDataString(name) + "/", cancel));
+        using var doc = JsonDocument.Parse(await http.GetStringAsync(WebHosts.Thunderstore + "/api/experimental/package/" + Uri.EscapeDataString(ns) + "/" + Uri.EscapeDataString(name) + "/", cancel));
         var latest = doc.RootElement.GetProperty("latest");
         return (Text(latest, "version_number"), Text(latest, "download_url"));
     }

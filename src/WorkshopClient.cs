@@ -232,7 +232,7 @@ internal static class WorkshopClient
     private static async Task<List<WorkshopMod>> BrowseAsync(int appId, string query, CancellationToken cancel)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        string page = await http.GetStringAsync("https://steamcommunity.com/workshop/browse/?appid=" + appId + "&section=readytouseitems&" + query, cancel);
+        string page = await http.GetStringAsync(WebHosts.SteamCommunity + "/workshop/browse/?appid=" + appId + "&section=readytouseitems&" + query, cancel);
         var ids = Regex.Matches(page, @"filedetails/\?id=(\d+)").Select(match => match.Groups[1].Value).Distinct().ToList();
         List<WorkshopMod> found = await DetailsAsync(ids, cancel);
         return ids.Select(id => found.FirstOrDefault(mod => mod.WorkshopId == id)).OfType<WorkshopMod>().ToList();
@@ -256,7 +256,7 @@ internal static class WorkshopClient
             form["publishedfileids[" + i + "]"] = ids[i];
         }
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        using var response = await http.PostAsync("https://api.steampowered.com/ISteamRemoteStorage/GetPublishedFileDetails/v1/", new FormUrlEncodedContent(form), cancel);
+        using var response = await http.PostAsync(WebHosts.SteamApi + "/ISteamRemoteStorage/GetPublishedFileDetails/v1/", new FormUrlEncodedContent(form), cancel);
         response.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancel));
         foreach (JsonElement item in doc.RootElement.GetProperty("response").GetProperty("publishedfiledetails").EnumerateArray())
