@@ -12,8 +12,8 @@ public class InstallTests
         public void Report(T value) => Items.Add(value);
     }
 
-    private static string Stub([CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs/steamcmd/steamcmd"));
+    private static string Stub([CallerFilePath] string here = "", string name = "steamcmd/steamcmd") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs", name));
 
     [Fact]
     public async Task InstallRunsSteamCmdAndReportsItsProgress()
@@ -55,5 +55,25 @@ public class InstallTests
         Assert.True(boot.Observe("*** SERVER STARTED ***", out status, out percent, out _));
         Assert.True(boot.Finished);
         Assert.Equal(100, percent);
+    }
+
+    [Fact]
+    public void ServerStartsTakesACommandAndStopsOnQuit()
+    {
+        var state = new SetupState { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), ServerName = "north" };
+        Directory.CreateDirectory(state.ServerDir);
+        File.Copy(Stub(name: "pzserver/StartServer64.bat"), Path.Combine(state.ServerDir, "StartServer64.bat"));
+        File.SetUnixFileMode(Path.Combine(state.ServerDir, "StartServer64.bat"), (UnixFileMode)0b111_101_101);
+        Assert.Throws<FileNotFoundException>(() => ServerInstaller.StartServerAttached(new SetupState { InstallRoot = state.InstallRoot + "-missing" }));
+
+        using var server = ServerInstaller.StartServerAttached(state);
+        var boot = new ServerBootProgress();
+        while (!boot.Finished && server.StandardOutput.ReadLine() is { } line) boot.Observe(line, out _, out _, out _);
+        StdinTransport.Send(server, "players");
+        var answer = server.StandardOutput.ReadLine();
+        StdinTransport.Send(server, "quit");
+
+        Assert.True(server.WaitForExit(10_000));
+        Assert.Equal(("Players connected (0):", 0), (answer, server.ExitCode));
     }
 }
