@@ -27,4 +27,20 @@ public class PalworldTests
             row => Assert.Equal(("Better_P", "pak", false), (row.Title, row.Kind, row.CanToggle)));
         Assert.Equal((false, 0), (PalworldModFiles.ReadSettings(Path.Combine(server.InstallRoot, "missing.ini")).Enabled, PalworldModFiles.ReadSettings(Path.Combine(server.InstallRoot, "missing.ini")).Names.Count));
     }
+
+    [Fact]
+    public void SetupValuesGoIntoTheSettingsFileAndComeBack()
+    {
+        var server = new PalworldServer { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), ServerName = "North", Port = 8300 };
+        Directory.CreateDirectory(server.ServerDir);
+        File.WriteAllText(server.DefaultIniPath, "[/Script/Pal.PalGameWorldSettings]\r\nOptionSettings=(Difficulty=None,ServerName=\"Default Palworld Server\",PublicPort=8211,ExpRate=1.000000)\r\n");
+
+        Assert.Throws<FileNotFoundException>(() => PalworldInstaller.WriteSettings(server));
+        File.WriteAllText(Path.Combine(server.ServerDir, "PalServer.exe"), "");
+        PalworldInstaller.WriteSettings(server);
+        var values = PalworldSettingsFile.ReadValues(File.ReadAllText(server.IniPath));
+
+        Assert.Equal(("\"North\"", "8300", "1.000000"), (values["ServerName"], values["PublicPort"], values["ExpRate"]));
+        Assert.Equal(server.InstallRoot, PalworldInstaller.Load().InstallRoot);
+    }
 }
