@@ -90,6 +90,21 @@ public sealed class WebTests : IDisposable
         Assert.Null(await WorkshopClient.LookupAsync("not a link", CancellationToken.None));
     }
 
+    [Fact]
+    public async Task PalworldRestListsPlayersAndSavesOnTheServersOwnPort()
+    {
+        var server = new PalworldServer { InstallRoot = Path.Combine(_root, "palworld") };
+        Directory.CreateDirectory(Path.GetDirectoryName(server.IniPath)!);
+        File.WriteAllText(server.IniPath, "[/Script/Pal.PalGameWorldSettings]\r\nOptionSettings=(RESTAPIEnabled=True,RESTAPIPort=" + new Uri(_host).Port + ",AdminPassword=\"pw\")\r\n");
+        Serve("/v1/api/players", "{\"players\": [{\"name\": \"Ann\", \"userId\": \"steam_1\"}, {\"name\": \"\", \"userId\": \"steam_2\"}]}");
+        Serve("/v1/api/save", "");
+
+        Assert.Equal(["Ann", "steam_2"], await PalworldRest.PlayerNamesAsync(server));
+        Assert.Equal("REST 200 /v1/api/save", await PalworldRest.TryCommandAsync(server, "/Save"));
+        File.WriteAllText(server.IniPath, "OptionSettings=(RESTAPIEnabled=False)");
+        Assert.Null(await PalworldRest.TryCommandAsync(server, "Save"));
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("DORROZO_WEB", null);
