@@ -53,20 +53,22 @@ public partial class Arma3ModsViewModel : ObservableObject
     private void TurnOn()
     {
         if (!Ready()) return;
-        Arma3Installer.EnableMod(_server, Selected!);
+        var name = Selected!;
+        Arma3Installer.EnableMod(_server, name);
         Reload();
-        Status = "Turned on " + Selected + ". Restart the server to load it.";
+        Status = "Turned on " + name + ". Restart the server to load it.";
     }
 
     [RelayCommand]
     private void TurnOff()
     {
         if (!Ready()) return;
+        var name = Selected!;
         _server.ModLine = string.Join(";", _server.ModLine.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(mod => !mod.Equals(Selected, StringComparison.OrdinalIgnoreCase)));
+            .Where(mod => !mod.Equals(name, StringComparison.OrdinalIgnoreCase)));
         Arma3Installer.WriteFiles(_server, false);
         Reload();
-        Status = "Turned off " + Selected + ". Restart the server to drop it.";
+        Status = "Turned off " + name + ". Restart the server to drop it.";
     }
 
     private bool Ready()
