@@ -12,7 +12,7 @@ public class InstallTests
         public void Report(T value) => Items.Add(value);
     }
 
-    private static string Stub([CallerFilePath] string here = "", string name = "steamcmd/steamcmd") =>
+    internal static string Stub([CallerFilePath] string here = "", string name = "steamcmd/steamcmd") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs", name));
 
     [Fact]

@@ -29,18 +29,20 @@ public class PalworldTests
     }
 
     [Fact]
-    public void SetupValuesGoIntoTheSettingsFileAndComeBack()
+    public async Task InstallThroughSteamCmdWritesTheSetupValuesAndIsRemembered()
     {
         var server = new PalworldServer { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), ServerName = "North", Port = 8300 };
-        Directory.CreateDirectory(server.ServerDir);
-        File.WriteAllText(server.DefaultIniPath, "[/Script/Pal.PalGameWorldSettings]\r\nOptionSettings=(Difficulty=None,ServerName=\"Default Palworld Server\",PublicPort=8211,ExpRate=1.000000)\r\n");
-
         Assert.Throws<FileNotFoundException>(() => PalworldInstaller.WriteSettings(server));
-        File.WriteAllText(Path.Combine(server.ServerDir, "PalServer.exe"), "");
+        PalworldInstaller.Save(server);
+        var setup = PalworldInstaller.AsSetup(server);
+        Directory.CreateDirectory(setup.SteamCmdDir);
+        File.Copy(InstallTests.Stub(), Path.Combine(setup.SteamCmdDir, "steamcmd"));
+
+        await new ServerInstaller().InstallAppAsync(setup, "2394010", "Palworld dedicated server", "", new Progress<string>(), CancellationToken.None);
         PalworldInstaller.WriteSettings(server);
         var values = PalworldSettingsFile.ReadValues(File.ReadAllText(server.IniPath));
 
         Assert.Equal(("\"North\"", "8300", "1.000000"), (values["ServerName"], values["PublicPort"], values["ExpRate"]));
-        Assert.Equal(server.InstallRoot, PalworldInstaller.Load().InstallRoot);
+        Assert.Equal(server.InstallRoot, PalworldInstaller.Remembered()?.InstallRoot);
     }
 }
