@@ -76,4 +76,24 @@ public class InstallTests
         Assert.True(server.WaitForExit(10_000));
         Assert.Equal(("Players connected (0):", 0), (answer, server.ExitCode));
     }
+
+    [Fact]
+    public async Task WorkshopGameInstallsThroughSteamCmdAndIsFoundAgain()
+    {
+        var spec = new WorkshopSpec
+        {
+            Id = "testgame-" + Guid.NewGuid().ToString("N"), Name = "Test game", ThemeId = "windows", ServerAppId = "376030", WorkshopAppId = "346110",
+            Kind = WorkshopKind.Ark, StartFiles = ["app.txt"], Port = 7777, Protocol = "UDP", ReadyLine = "Listening", SaveFolder = "Saved", ModNote = ""
+        };
+        var server = new WorkshopServer { GameId = spec.Id, InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), Port = 7777 };
+        Directory.CreateDirectory(server.SteamCmdDir);
+        File.Copy(Stub(), Path.Combine(server.SteamCmdDir, "steamcmd.exe"));
+        var log = new Collect<string>();
+
+        await WorkshopFiles.InstallAsync(spec, server, log, CancellationToken.None);
+
+        Assert.Equal("376030", File.ReadAllText(Path.Combine(server.ServerDir, "app.txt")).Trim());
+        Assert.True(WorkshopFiles.IsInstalled(spec, WorkshopFiles.Load(spec)));
+        Assert.StartsWith("Installed.", log.Items[^1]);
+    }
 }
