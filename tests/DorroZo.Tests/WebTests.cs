@@ -78,7 +78,7 @@ public sealed class WebTests : IDisposable
     }
 
     [Fact]
-    public async Task WorkshopLinkLooksUpTheItemAndItsModIds()
+    public async Task WorkshopLinkLooksUpTheItemAndItsModIdsGoIntoTheIni()
     {
         Serve("/ISteamRemoteStorage/GetPublishedFileDetails/v1/", "{\"response\": {\"publishedfiledetails\": [{\"result\": 1, \"publishedfileid\": \"2169435993\", \"title\": \"Brita's Weapon Pack\","
             + " \"description\": \"Guns.\\r\\nWorkshop ID: 2169435993\\r\\nMod ID: Brita\\r\\nMod ID: Brita_2\", \"time_updated\": 1700000000, \"tags\": [{\"tag\": \"Build 41\"}]}]}}");
@@ -88,6 +88,11 @@ public sealed class WebTests : IDisposable
         Assert.Equal(("Brita's Weapon Pack", 41), (mod!.Title, mod.BuildNumber));
         Assert.Equal(["Brita", "Brita_2"], mod.ModIds);
         Assert.Null(await WorkshopClient.LookupAsync("not a link", CancellationToken.None));
+        var ini = Path.Combine(_root, "servertest.ini");
+        File.WriteAllText(ini, "PVP=true\nMods=\n");
+        ConfigText.SetIniValue(ini, "WorkshopItems", mod.WorkshopId);
+        ConfigText.SetIniValue(ini, "Mods", string.Join(";", mod.ModIds));
+        Assert.Equal(("2169435993", "Brita;Brita_2", "true"), (ConfigText.GetIniValue(ini, "WorkshopItems"), ConfigText.GetIniValue(ini, "Mods"), ConfigText.GetIniValue(ini, "PVP")));
     }
 
     [Fact]
