@@ -30,14 +30,14 @@ internal static class Arma3Transfer
 
     public static void SavePreset(Arma3Server server, string name, bool includePasswords)
     {
-        var path = PresetPath(server, name);
+        var path = ReforgerTransfer.PresetPath(server.InstallRoot, name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, JsonSerializer.Serialize(Changes(server, includePasswords, null), Json()));
     }
 
     public static void ApplyPreset(Arma3Server server, string name)
     {
-        var path = PresetPath(server, name);
+        var path = ReforgerTransfer.PresetPath(server.InstallRoot, name);
         if (!File.Exists(path)) throw new FileNotFoundException("That preset was not found.", path);
         var preview = new ReforgerImportPreview();
         foreach (var item in JsonSerializer.Deserialize<List<StoredChange>>(File.ReadAllText(path)) ?? new())
@@ -157,14 +157,5 @@ internal static class Arma3Transfer
         Directory.CreateDirectory(folder);
         foreach (var file in new[] { server.ConfigPath, server.StartBat, server.SettingsPath })
             ReforgerTransfer.CopyFile(file, Path.Combine(folder, Path.GetFileName(file)));
-    }
-
-    /// <summary>Names are trimmed and characters a file name cannot hold become '-'.</summary>
-    private static string PresetPath(Arma3Server server, string name)
-    {
-        var safe = name.Trim();
-        if (safe.Length == 0) throw new InvalidOperationException("Enter a preset name.");
-        foreach (var item in Path.GetInvalidFileNameChars()) safe = safe.Replace(item, '-');
-        return Path.Combine(server.InstallRoot, "presets", safe + ".json");
     }
 }

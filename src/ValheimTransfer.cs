@@ -28,7 +28,7 @@ internal static class ValheimTransfer
 
     public static void SavePreset(ValheimServer server, string name)
     {
-        var path = PresetPath(server, name);
+        var path = ReforgerTransfer.PresetPath(server.InstallRoot, name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, JsonSerializer.Serialize(Changes(server, false, null), Json()));
     }
@@ -36,7 +36,7 @@ internal static class ValheimTransfer
     /// <summary>Applies every value of the preset; the current join password stays.</summary>
     public static void LoadPreset(ValheimServer server, string name)
     {
-        var path = PresetPath(server, name);
+        var path = ReforgerTransfer.PresetPath(server.InstallRoot, name);
         if (!File.Exists(path)) throw new FileNotFoundException("That preset was not found.", path);
         var preview = new ValheimImportPreview();
         foreach (var item in JsonSerializer.Deserialize<List<StoredChange>>(File.ReadAllText(path)) ?? new())
@@ -119,14 +119,5 @@ internal static class ValheimTransfer
             .Where(field => (categories == null || categories.Count == 0 || categories.Contains(field.Group)) && (includePasswords || field.Key != "password"))
             .Select(field => new StoredChange { Section = field.Group, Key = field.Key, Value = ValheimSettings.Read(server, field.Key) })
             .ToList();
-    }
-
-    /// <summary>Names are trimmed and characters a file name cannot hold become '-'.</summary>
-    private static string PresetPath(ValheimServer server, string name)
-    {
-        var safe = name.Trim();
-        if (safe.Length == 0) throw new InvalidOperationException("Enter a preset name.");
-        foreach (var item in Path.GetInvalidFileNameChars()) safe = safe.Replace(item, '-');
-        return Path.Combine(server.InstallRoot, "presets", safe + ".json");
     }
 }

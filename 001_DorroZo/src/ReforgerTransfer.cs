@@ -42,13 +42,13 @@ internal static class ReforgerTransfer
     /// </summary>
     public static void SavePreset(ReforgerServer server, string name, bool includePasswords)
     {
-        var path = PresetPath(server, name);
+        var path = PresetPath(server.InstallRoot, name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, JsonSerializer.Serialize(Changes(server, includePasswords, null), Json()));
     }
     public static void ApplyPreset(ReforgerServer server, string name)
     {
-        var path = PresetPath(server, name);
+        var path = PresetPath(server.InstallRoot, name);
         if (!File.Exists(path)) throw new FileNotFoundException("That preset was not found.", path);
         // A file that deserializes to null gives an empty list, so Apply then only revalidates and
         // rewrites the current values.
@@ -215,14 +215,14 @@ internal static class ReforgerTransfer
         CopyFile(server.ConfigPath, Path.Combine(folder, "config.json"));
         CopyFile(server.StartBat, Path.Combine(folder, "Start-Reforger.bat"));
     }
-    private static string PresetPath(ReforgerServer server, string name)
+    internal static string PresetPath(string root, string name)
     {
         // Names are trimmed and invalid file-name characters become '-'. For example, " a/b "
         // becomes presets/a-b.json, so names that differ only in such characters share one file.
         var safe = name.Trim();
         if (safe.Length == 0) throw new InvalidOperationException("Enter a preset name.");
         foreach (var item in Path.GetInvalidFileNameChars()) safe = safe.Replace(item, '-');
-        return Path.Combine(server.InstallRoot, "presets", safe + ".json");
+        return Path.Combine(root, "presets", safe + ".json");
     }
     internal static void CopyTree(string source, string dest)
     {
