@@ -390,7 +390,7 @@ internal static class WorkshopFiles
         log.Report("Downloading SteamCMD…");
         using var http = new HttpClient();
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DorroZo/1.0");
-        var bytes = await http.GetByteArrayAsync("https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip", cancel);
+        var bytes = await http.GetByteArrayAsync(ServerInstaller.SteamCmdUrl, cancel);
         await File.WriteAllBytesAsync(zipPath, bytes, cancel);
         // Overwrite is on, so files from an earlier extraction don't make this throw.
         ZipFile.ExtractToDirectory(zipPath, server.SteamCmdDir, true);
