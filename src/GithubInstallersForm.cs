@@ -81,17 +81,17 @@ internal sealed class GithubInstallersForm : Form
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("DorroZo");
         using var zip = new ZipArchive(new MemoryStream(await http.GetByteArrayAsync(url)));
-        var copied = new List<string>();
+        var copied = 0;
         foreach (var entry in zip.Entries.Where(entry => entry.Name.Length > 0))
         {
             var target = Path.Combine(game, entry.FullName);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             entry.ExtractToFile(target, true);
-            copied.Add(entry.FullName);
+            copied++;
             if (entry.FullName == entry.Name && entry.Name.EndsWith(".jar", StringComparison.OrdinalIgnoreCase))
                 PatchJson(Path.Combine(game, "ProjectZomboid64.json"), "-javaagent:" + entry.Name);
         }
         report("Installed " + tag + ".");
-        return "Copied " + copied.Count + " file(s) of " + tag + " into " + game + ". Start the game to use it.";
+        return "Copied " + copied + " file(s) of " + tag + " into " + game + ". Start the game to use it.";
     }
 }

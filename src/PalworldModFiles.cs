@@ -130,15 +130,15 @@ internal static class PalworldModFiles
         {
             var info = Directory.EnumerateFiles(dir, "Info.json", SearchOption.AllDirectories).FirstOrDefault();
             using var json = info == null ? null : JsonDocument.Parse(File.ReadAllText(info));
-            var item = json?.RootElement;
-            var package = item is { } root && root.TryGetProperty("PackageName", out var name) ? name.GetString() ?? "" : "";
+            JsonElement? Property(string name) => json != null && json.RootElement.TryGetProperty(name, out var value) ? value : null;
+            var package = Property("PackageName")?.GetString() ?? "";
             var id = Path.GetFileName(dir);
             rows.Add(new PalModRow
             {
-                Title = item is { } rootTitle && rootTitle.TryGetProperty("ModName", out var title) ? title.GetString() ?? id : id,
+                Title = Property("ModName")?.GetString() ?? id,
                 PackageName = package, WorkshopId = id.All(char.IsDigit) ? id : "", Folder = dir, Kind = "Workshop",
                 Note = info == null ? "No Info.json, so the server cannot list it." : "",
-                ServerReady = item is { } rootRule && rootRule.TryGetProperty("InstallRule", out var rules) && rules.ValueKind == JsonValueKind.Array
+                ServerReady = Property("InstallRule") is { ValueKind: JsonValueKind.Array } rules
                     && rules.EnumerateArray().Any(rule => rule.TryGetProperty("IsServer", out var isServer) && isServer.ValueKind == JsonValueKind.True),
                 CanToggle = server && package.Length > 0,
                 Enabled = package.Length > 0 && active.Contains(package, StringComparer.OrdinalIgnoreCase)
