@@ -254,16 +254,10 @@ internal static class Arma3Installer
         var steamCmd = Path.Combine(setup.SteamCmdDir, "steamcmd.exe");
         if (!File.Exists(steamCmd)) await new ServerInstaller().DownloadSteamCmdAsync(setup, log, cancel).ConfigureAwait(false);
         var beta = server.Beta.Trim().Length > 0 ? " -beta " + server.Beta.Trim() : "";
-        var start = new ProcessStartInfo(steamCmd, $"+force_install_dir \"{server.InstallRoot}\" +login \"{user}\" \"{password}\" +app_update {AppId}{beta} validate +quit")
-        {
-            UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true, WorkingDirectory = setup.SteamCmdDir
-        };
-        using var process = Process.Start(start) ?? throw new InvalidOperationException("SteamCMD did not start.");
-        using var kill = cancel.Register(() => { try { process.Kill(true); } catch (InvalidOperationException) { } });
-        while (await process.StandardOutput.ReadLineAsync(cancel).ConfigureAwait(false) is { } line) log.Report(line);
-        await process.WaitForExitAsync(cancel).ConfigureAwait(false);
+        var code = await ServerInstaller.RunSteamCmdAsync(setup.SteamCmdDir,
+            $"+force_install_dir \"{server.InstallRoot}\" +login \"{user}\" \"{password}\" +app_update {AppId}{beta} validate +quit", log.Report, cancel).ConfigureAwait(false);
         if (!IsInstalled(server))
-            throw new FileNotFoundException("SteamCMD finished without arma3server_x64.exe (exit code " + process.ExitCode + ").", server.ExePath());
+            throw new FileNotFoundException("SteamCMD finished without arma3server_x64.exe (exit code " + code + ").", server.ExePath());
         if (rememberSteam && steamPassword.Length > 0) SteamLoginVault.Save(server.InstallRoot, user, steamPassword);
         WriteFiles(server, true);
         log.Report("Server files are ready. The server was not started.");

@@ -54,13 +54,7 @@ internal sealed class ClientModsForm : Form
         {
             await new ServerInstaller().DownloadSteamCmdAsync(setup, progress, CancellationToken.None);
         }
-        var start = new ProcessStartInfo(exe, "+login anonymous +workshop_download_item " + appId + " " + workshopId + " +quit")
-        {
-            UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true, WorkingDirectory = setup.SteamCmdDir
-        };
-        using var process = Process.Start(start) ?? throw new InvalidOperationException("SteamCMD did not start.");
-        while (await process.StandardOutput.ReadLineAsync() is { } line) progress.Report(line);
-        await process.WaitForExitAsync();
+        await ServerInstaller.RunSteamCmdAsync(setup.SteamCmdDir, "+login anonymous +workshop_download_item " + appId + " " + workshopId + " +quit", progress.Report, CancellationToken.None);
         string folder = Path.Combine(setup.SteamCmdDir, "steamapps", "workshop", "content", appId.ToString(), workshopId);
         return (Directory.Exists(folder) ? folder : null)
             ?? throw new InvalidOperationException("SteamCMD did not download workshop item " + workshopId + ".");
