@@ -96,4 +96,24 @@ public class InstallTests
         Assert.True(WorkshopFiles.IsInstalled(spec, WorkshopFiles.Load(spec)));
         Assert.StartsWith("Installed.", log.Items[^1]);
     }
+
+    [Fact]
+    public async Task WorkshopItemsDownloadThroughSteamCmdAndGoIntoTheModList()
+    {
+        var spec = new WorkshopSpec
+        {
+            Id = "testgame-" + Guid.NewGuid().ToString("N"), Name = "Test game", ThemeId = "windows", ServerAppId = "343050", WorkshopAppId = "322330",
+            Kind = WorkshopKind.Dst, StartFiles = ["app.txt"], Port = 10999, Protocol = "UDP", ReadyLine = "Listening", SaveFolder = "Saved", ModNote = ""
+        };
+        var server = new WorkshopServer { GameId = spec.Id, InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), Port = 10999, WorkshopIds = ["5", "", "7", "5"] };
+        Directory.CreateDirectory(server.SteamCmdDir);
+        File.Copy(Stub(), Path.Combine(server.SteamCmdDir, "steamcmd.exe"));
+
+        await WorkshopFiles.DownloadWorkshopAsync(spec, server, ["5", "7"], new Collect<string>(), CancellationToken.None);
+
+        Assert.True(Directory.Exists(Path.Combine(server.SteamCmdDir, "steamapps", "workshop", "content", "322330", "7")));
+        Assert.Equal(["5", "7"], File.ReadAllLines(Path.Combine(server.ServerDir, "solvirel-workshop.txt")));
+        Assert.Equal("ServerModSetup(\"5\")", File.ReadAllLines(Path.Combine(server.ServerDir, "mods", "dedicated_server_mods_setup.lua"))[0]);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => WorkshopFiles.DownloadWorkshopAsync(spec, server, ["0"], new Collect<string>(), CancellationToken.None));
+    }
 }
