@@ -18,10 +18,7 @@ internal static class Arma3Transfer
     /// <summary>Copies profiles, MPMissions, server.cfg, the start script and the settings into backups/&lt;time&gt;.</summary>
     public static string Backup(Arma3Server server)
     {
-        if (string.IsNullOrWhiteSpace(server.InstallRoot) || !Directory.Exists(server.InstallRoot))
-            throw new DirectoryNotFoundException("Install the server before backing it up.");
-        var folder = Path.Combine(server.InstallRoot, "backups", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-        Directory.CreateDirectory(folder);
+        var folder = ReforgerTransfer.NewBackupFolder(server.InstallRoot);
         ReforgerTransfer.CopyTree(server.ProfilesDir, Path.Combine(folder, "profiles"));
         ReforgerTransfer.CopyTree(server.MissionsDir, Path.Combine(folder, "MPMissions"));
         Snapshot(server, folder);

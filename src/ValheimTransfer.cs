@@ -17,10 +17,7 @@ internal static class ValheimTransfer
     /// <summary>Copies the saves folder into backups/&lt;time&gt;/world with Start-Valheim.bat beside it.</summary>
     public static string BackupWorld(ValheimServer server)
     {
-        if (string.IsNullOrWhiteSpace(server.InstallRoot) || !Directory.Exists(server.InstallRoot))
-            throw new DirectoryNotFoundException("Install the server before backing it up.");
-        var folder = Path.Combine(server.InstallRoot, "backups", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-        Directory.CreateDirectory(folder);
+        var folder = ReforgerTransfer.NewBackupFolder(server.InstallRoot);
         ReforgerTransfer.CopyTree(server.WorldsDir, Path.Combine(folder, "world"));
         ReforgerTransfer.CopyFile(server.StartBat, Path.Combine(folder, Path.GetFileName(server.StartBat)));
         return folder;

@@ -26,14 +26,21 @@ internal static class ReforgerTransfer
     /// </summary>
     public static string Backup(ReforgerServer server)
     {
-        if (string.IsNullOrWhiteSpace(server.InstallRoot) || !Directory.Exists(server.InstallRoot))
-            throw new DirectoryNotFoundException("Install the server before backing it up.");
-        var folder = Path.Combine(server.InstallRoot, "backups", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-        Directory.CreateDirectory(folder);
+        var folder = NewBackupFolder(server.InstallRoot);
         CopyTree(server.ProfileDir, Path.Combine(folder, "profile"));
         CopyFile(server.ConfigPath, Path.Combine(folder, "config.json"));
         CopyFile(server.SettingsPath, Path.Combine(folder, "reforger-settings.json"));
         CopyFile(server.StartBat, Path.Combine(folder, "Start-Reforger.bat"));
+        return folder;
+    }
+
+    /// <summary>Creates backups/&lt;time&gt; under an installed server's root, shared by every game's backup.</summary>
+    internal static string NewBackupFolder(string installRoot)
+    {
+        if (string.IsNullOrWhiteSpace(installRoot) || !Directory.Exists(installRoot))
+            throw new DirectoryNotFoundException("Install the server before backing it up.");
+        var folder = Path.Combine(installRoot, "backups", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        Directory.CreateDirectory(folder);
         return folder;
     }
     /// <summary>
