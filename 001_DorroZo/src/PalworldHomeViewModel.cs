@@ -503,7 +503,6 @@ public partial class PalworldHomeViewModel : ObservableObject, IHomeScreen
 		// Old names are cleared before asking, so a failed request never shows a stale list.
 		_online.Clear();
 		OnlineStatus = "Asking the server…";
-		OnlineRequested?.Invoke();
 		var server = SelectedServer?.Server ?? PalworldInstaller.Load();
 		try
 		{
@@ -527,6 +526,11 @@ public partial class PalworldHomeViewModel : ObservableObject, IHomeScreen
 		catch (Exception error)
 		{
 			OnlineStatus = error.Message;
+		}
+		finally
+		{
+			// The list opens once the names or the failure are in, as it is modal.
+			OnlineRequested?.Invoke();
 		}
 	}
 

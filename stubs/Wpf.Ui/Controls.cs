@@ -44,6 +44,17 @@ public class FluentWindow : Window
 
     public bool ExtendsContentIntoTitleBar { get; set; }
 
+    /// <summary>A clear background set under a backdrop would show black, as no backdrop material is drawn here: the theme background stands in for it.</summary>
+    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.Property == BackgroundProperty && WindowBackdropType != WindowBackdropType.None
+            && e.NewValue is SolidColorBrush { Color.A: 0 } && e.OldValue is not SolidColorBrush { Color.A: 0 })
+        {
+            PaintBackdrop();
+        }
+    }
+
     /// <summary>No backdrop material here: None lets a picture show through, any other paints the theme background.</summary>
     private void PaintBackdrop()
     {

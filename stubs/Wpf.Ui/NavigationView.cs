@@ -1,6 +1,6 @@
 /*
  * Stand-in for WPF-UI's NavigationView (not the real library): a pane of item buttons, each with
- * its icon, beside a content area that shows the page it is handed.
+ * its icon, beside a frame that shows the page it is handed.
  */
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -21,7 +21,7 @@ public class NavigationView : ContentControl
     private readonly StackPanel _menu = new();
     private readonly StackPanel _footer = new();
     private readonly DockPanel _pane = new();
-    private readonly ContentControl _page = new();
+    private readonly Frame _page = new() { NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden, JournalOwnership = System.Windows.Navigation.JournalOwnership.OwnsJournal };
 
     public NavigationView()
     {
@@ -35,6 +35,14 @@ public class NavigationView : ContentControl
         Content = root;
         MenuItems.CollectionChanged += (_, e) => Fill(_menu, MenuItems, e);
         FooterMenuItems.CollectionChanged += (_, e) => Fill(_footer, FooterMenuItems, e);
+        _page.Navigated += (_, e) =>
+        {
+            while (_page.CanGoBack)
+            {
+                _page.RemoveBackEntry();
+            }
+            Navigated?.Invoke(this, new NavigatedEventArgs { Page = e.Content });
+        };
         Layout();
     }
 
@@ -68,8 +76,8 @@ public class NavigationView : ContentControl
 
     public bool ReplaceContent(object? page)
     {
-        _page.Content = page;
-        Navigated?.Invoke(this, new NavigatedEventArgs { Page = page });
+        // A Page may stand only in a Window or a Frame; the Frame keeps no back history.
+        _page.Navigate(page);
         return true;
     }
 
