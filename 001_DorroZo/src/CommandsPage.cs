@@ -22,6 +22,15 @@ public partial class CommandsPage : Page
         Unloaded += delegate { commands.Remember(); };
     }
 
+    // Each group has its own list; the command picked in any of them becomes the model's selection.
+    void OnCommandPicked(object sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ListBox { SelectedItem: ConsoleCommand picked } && DataContext is CommandsViewModel commands)
+        {
+            commands.Selected = picked;
+        }
+    }
+
     void OnCommandDoubleClick(object sender, MouseButtonEventArgs e)
     {
         // Double-clicks before Open has set a CommandsViewModel do nothing.
