@@ -5,7 +5,7 @@
  * script, and loads each folder's saved state. It then adds one entry for every ini in the user
  * profile's config folder whose name is not yet listed, pinned to the first install.
  * ImportExisting decides which folder is the install root from where the start script sits, fills
- * a new state from the existing ini when the folder has no saved state, and saves it. ListConfigs
+ * a new state from the existing ini when the folder has no saved state, saves and remembers it. ListConfigs
  * narrows that config folder to server ini files and is shared by listing, importing and name
  * guessing.
  */
@@ -210,6 +210,7 @@ internal static class ServerFiles
         }
         // Saved whether or not a state was loaded, so the new root and server directory persist.
         ServerInstaller.Save(state);
+        Remember(state);
         return state;
     }
 

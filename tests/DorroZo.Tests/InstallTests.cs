@@ -28,8 +28,21 @@ public class InstallTests
 
         Assert.Contains(gauge.Items, s => s.Percent == 50 && s.BytesDone == 512 && s.BytesTotal == 1024);
         Assert.Equal(100, gauge.Items[^1].Percent);
-        new ServerInstaller().PatchMemory(state, log);
         Assert.Contains("-Xmx6g", File.ReadAllText(Path.Combine(state.ServerDir, "StartServer64.bat")));
+        Assert.Contains(ServerFiles.ListInstalled(), known => known.State.InstallRoot == state.InstallRoot);
+    }
+
+    [Fact]
+    public async Task SteamCmdGetsTheBranchOnceAsTheValheimSetupPassesIt()
+    {
+        var state = new SetupState { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")) };
+        Directory.CreateDirectory(state.SteamCmdDir);
+        File.Copy(Stub(), Path.Combine(state.SteamCmdDir, "steamcmd"));
+        var log = new Collect<string>();
+
+        await new ServerInstaller().InstallAppAsync(state, "896660", "Valheim dedicated server", ValheimInstaller.BetaArgument(new ValheimServer { Branch = "public-test" }), log, CancellationToken.None);
+
+        Assert.Contains("Branch 'public-test' of app '896660' requested.", log.Items);
     }
 
     [Fact]
