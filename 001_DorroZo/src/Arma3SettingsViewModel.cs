@@ -180,9 +180,16 @@ public partial class Arma3SettingsViewModel : ObservableObject
         if (dialog.ShowDialog() != true) return;
         // Push runs only after the dialog is accepted, so cancelling leaves _server untouched; the
         // export holds the form's current values, saved or not.
-        Push();
-        Arma3Transfer.Export(_server, dialog.FileName, IncludePasswords, null);
-        Status = IncludePasswords ? "Exported with passwords." : "Exported. Passwords were left out.";
+        try
+        {
+            Push();
+            Arma3Transfer.Export(_server, dialog.FileName, IncludePasswords, null);
+            Status = IncludePasswords ? "Exported with passwords." : "Exported. Passwords were left out.";
+        }
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
     }
 
     [RelayCommand] private void ImportFile()
@@ -196,18 +203,25 @@ public partial class Arma3SettingsViewModel : ObservableObject
         var dialog = new OpenFileDialog { Filter = "Solvirel export (*.solvirel)|*.solvirel" };
         if (dialog.ShowDialog() != true) return;
         // The current edits go into _server before ReadImport receives it.
-        Push();
-        var preview = Arma3Transfer.ReadImport(_server, dialog.FileName);
-        // The owner window may be null; a refusal leaves files and form unchanged.
-        if (!Arma3Transfer.Confirm(Application.Current?.MainWindow, preview))
+        try
         {
-            Status = "Import cancelled.";
-            return;
+            Push();
+            var preview = Arma3Transfer.ReadImport(_server, dialog.FileName);
+            // The owner window may be null; a refusal leaves files and form unchanged.
+            if (!Arma3Transfer.Confirm(Application.Current?.MainWindow, preview))
+            {
+                Status = "Import cancelled.";
+                return;
+            }
+            Arma3Transfer.Apply(_server, preview);
+            // Reloading replaces the form with the applied settings.
+            Load();
+            Status = "Imported. Undo puts the previous server.cfg back.";
         }
-        Arma3Transfer.Apply(_server, preview);
-        // Reloading replaces the form with the applied settings.
-        Load();
-        Status = "Imported. Undo puts the previous server.cfg back.";
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
     }
 
     [RelayCommand] private void UndoImport()
@@ -219,17 +233,31 @@ public partial class Arma3SettingsViewModel : ObservableObject
             return;
         }
         // False means there was nothing to undo, and the form is left as it is.
-        if (!Arma3Transfer.Undo(_server)) { Status = "There is no import to undo."; return; }
-        Load();
-        Status = "Restored the settings from before the last import.";
+        try
+        {
+            if (!Arma3Transfer.Undo(_server)) { Status = "There is no import to undo."; return; }
+            Load();
+            Status = "Restored the settings from before the last import.";
+        }
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
     }
 
     [RelayCommand] private void SavePreset()
     {
         if (!EnsureReady()) return;
-        Push();
-        Arma3Transfer.SavePreset(_server, PresetName, IncludePasswords);
-        Status = IncludePasswords ? "Preset saved with passwords." : "Preset saved. Passwords were left out.";
+        try
+        {
+            Push();
+            Arma3Transfer.SavePreset(_server, PresetName, IncludePasswords);
+            Status = IncludePasswords ? "Preset saved with passwords." : "Preset saved. Passwords were left out.";
+        }
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
     }
 
     [RelayCommand] private void LoadPreset()
@@ -241,9 +269,16 @@ public partial class Arma3SettingsViewModel : ObservableObject
             return;
         }
         // No Push happens here, so form edits that were never saved are replaced when Load runs.
-        Arma3Transfer.ApplyPreset(_server, PresetName);
-        Load();
-        Status = "Preset loaded.";
+        try
+        {
+            Arma3Transfer.ApplyPreset(_server, PresetName);
+            Load();
+            Status = "Preset loaded.";
+        }
+        catch (Exception ex)
+        {
+            Status = ex.Message;
+        }
     }
 
     /// <summary>

@@ -555,18 +555,28 @@ static class ReforgerInstaller
     public static void AddMod(ReforgerServer server, string modId, string name, string version, bool required)
     {
         // The trimmed id is compared case-insensitively against the list, so "abc" is refused when
-        // "ABC" is already present; WriteFiles then validates and persists the whole model.
+        // "ABC" is already present; WriteFiles then validates and persists the whole model, and a
+        // mod it refuses is taken off the list again.
         var id = modId.Trim();
         if (server.Mods.Any(mod => mod.ModId.Equals(id, StringComparison.OrdinalIgnoreCase)))
             throw new InvalidOperationException("That mod id is already on the server.");
-        server.Mods.Add(new ReforgerMod
+        var added = new ReforgerMod
         {
             ModId = id,
             Name = name.Trim(),
             Version = version.Trim(),
             Required = required,
-        });
-        WriteFiles(server, false);
+        };
+        server.Mods.Add(added);
+        try
+        {
+            WriteFiles(server, false);
+        }
+        catch
+        {
+            server.Mods.Remove(added);
+            throw;
+        }
     }
 
     public static void RemoveMod(ReforgerServer server, string modId)

@@ -333,7 +333,7 @@ internal static class WorkshopFiles
         // A new client per call with a 30 second timeout.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         // The form asks the Steam Web API for exactly one item, index 0.
-        using var response = await http.PostAsync("https://api.steampowered.com/ISteamRemoteStorage/GetPublishedFileDetails/v1/",
+        using var response = await http.PostAsync(WebHosts.SteamApi + "/ISteamRemoteStorage/GetPublishedFileDetails/v1/",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["itemcount"] = "1", ["publishedfileids[0]"] = workshopId }), cancel);
         response.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancel));

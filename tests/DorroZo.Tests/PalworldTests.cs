@@ -45,4 +45,19 @@ public class PalworldTests
         Assert.Equal(("\"North\"", "8300", "1.000000"), (values["ServerName"], values["PublicPort"], values["ExpRate"]));
         Assert.Equal(server.InstallRoot, PalworldInstaller.Remembered()?.InstallRoot);
     }
+
+    [Fact]
+    public async Task WorkshopItemDownloadedThroughSteamCmdIsListedWithItsName()
+    {
+        var server = new PalworldServer { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")) };
+        var setup = PalworldInstaller.AsSetup(server);
+        Directory.CreateDirectory(setup.SteamCmdDir);
+        File.Copy(InstallTests.Stub(), Path.Combine(setup.SteamCmdDir, "steamcmd"));
+
+        await ServerInstaller.RunSteamCmdAsync(setup.SteamCmdDir, "+login anonymous +workshop_download_item 1623730 3456 +quit", _ => { }, CancellationToken.None);
+        PalworldModFiles.SetValue(PalworldModFiles.SettingsPath(server), "WorkshopRootDir", Path.Combine(setup.SteamCmdDir, "steamapps", "workshop", "content", "1623730"));
+
+        var row = Assert.Single(PalworldModFiles.ScanServer(server));
+        Assert.Equal(("Workshop item 3456", "3456", "", true), (row.Title, row.WorkshopId, row.Note, row.ServerReady));
+    }
 }

@@ -34,6 +34,18 @@ public class ReforgerTests
     }
 
     [Fact]
+    public void ModWithABadIdIsRefusedAndTheListStaysAsItWas()
+    {
+        var server = NewServer();
+        ReforgerInstaller.WriteFiles(server, false);
+
+        Assert.ThrowsAny<Exception>(() => ReforgerInstaller.AddMod(server, "", "Broken", "", true));
+        ReforgerInstaller.AddMod(server, "5965550F24A0C152", "Where Am I", "", true);
+
+        Assert.Equal("5965550F24A0C152", Assert.Single(server.Mods).ModId);
+    }
+
+    [Fact]
     public void ImportAppliesTheExportAndUndoRestores()
     {
         var server = NewServer();

@@ -110,6 +110,17 @@ public sealed class WebTests : IDisposable
         Assert.Null(await PalworldRest.TryCommandAsync(server, "Save"));
     }
 
+    [Fact]
+    public async Task WorkshopDependenciesAreTheChildrenSteamsWebApiNames()
+    {
+        Serve("/ISteamRemoteStorage/GetPublishedFileDetails/v1/", "{\"response\": {\"publishedfiledetails\": [{\"title\": \"Big Base\", \"time_updated\": 1700000000, \"children\": [{\"publishedfileid\": \"111\"}, {\"publishedfileid\": 222}]}]}}");
+
+        var (updated, ids, title) = await WorkshopFiles.DetailsAsync("999", CancellationToken.None);
+
+        Assert.Equal(("Big Base", new DateTime(2023, 11, 14, 22, 13, 20, DateTimeKind.Utc)), (title, updated));
+        Assert.Equal(["111", "222"], ids);
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("DORROZO_WEB", null);
