@@ -180,16 +180,12 @@ public partial class Arma3SettingsViewModel : ObservableObject
         if (dialog.ShowDialog() != true) return;
         // Push runs only after the dialog is accepted, so cancelling leaves _server untouched; the
         // export holds the form's current values, saved or not.
-        try
+        ShowRefusal(() =>
         {
             Push();
             Arma3Transfer.Export(_server, dialog.FileName, IncludePasswords, null);
             Status = IncludePasswords ? "Exported with passwords." : "Exported. Passwords were left out.";
-        }
-        catch (Exception ex)
-        {
-            Status = ex.Message;
-        }
+        });
     }
 
     [RelayCommand] private void ImportFile()
@@ -203,7 +199,7 @@ public partial class Arma3SettingsViewModel : ObservableObject
         var dialog = new OpenFileDialog { Filter = "Solvirel export (*.solvirel)|*.solvirel" };
         if (dialog.ShowDialog() != true) return;
         // The current edits go into _server before ReadImport receives it.
-        try
+        ShowRefusal(() =>
         {
             Push();
             var preview = Arma3Transfer.ReadImport(_server, dialog.FileName);
@@ -217,11 +213,7 @@ public partial class Arma3SettingsViewModel : ObservableObject
             // Reloading replaces the form with the applied settings.
             Load();
             Status = "Imported. Undo puts the previous server.cfg back.";
-        }
-        catch (Exception ex)
-        {
-            Status = ex.Message;
-        }
+        });
     }
 
     [RelayCommand] private void UndoImport()
@@ -233,31 +225,23 @@ public partial class Arma3SettingsViewModel : ObservableObject
             return;
         }
         // False means there was nothing to undo, and the form is left as it is.
-        try
+        ShowRefusal(() =>
         {
             if (!Arma3Transfer.Undo(_server)) { Status = "There is no import to undo."; return; }
             Load();
             Status = "Restored the settings from before the last import.";
-        }
-        catch (Exception ex)
-        {
-            Status = ex.Message;
-        }
+        });
     }
 
     [RelayCommand] private void SavePreset()
     {
         if (!EnsureReady()) return;
-        try
+        ShowRefusal(() =>
         {
             Push();
             Arma3Transfer.SavePreset(_server, PresetName, IncludePasswords);
             Status = IncludePasswords ? "Preset saved with passwords." : "Preset saved. Passwords were left out.";
-        }
-        catch (Exception ex)
-        {
-            Status = ex.Message;
-        }
+        });
     }
 
     [RelayCommand] private void LoadPreset()
@@ -269,11 +253,20 @@ public partial class Arma3SettingsViewModel : ObservableObject
             return;
         }
         // No Push happens here, so form edits that were never saved are replaced when Load runs.
-        try
+        ShowRefusal(() =>
         {
             Arma3Transfer.ApplyPreset(_server, PresetName);
             Load();
             Status = "Preset loaded.";
+        });
+    }
+
+    /// <summary>Runs a transfer or preset step; a refusal it throws is shown in Status.</summary>
+    private void ShowRefusal(Action work)
+    {
+        try
+        {
+            work();
         }
         catch (Exception ex)
         {
