@@ -100,6 +100,11 @@ public partial class HomePage : Page
 		_screen = home;
 		DataContext = home;
 
+		// A button whose command this game's home lacks is not shown.
+		foreach (var button in ServerButtons.Children.OfType<Button>().Concat(InstallButtons.Children.OfType<Button>()))
+			if (System.Windows.Data.BindingOperations.GetBinding(button, Button.CommandProperty) is { } command)
+				button.Visibility = home.GetType().GetProperty(command.Path.Path) is null ? Visibility.Collapsed : Visibility.Visible;
+
 		home.FocusInputRequested += FocusInput;
 		home.FullConsoleRequested += ShowFullConsole;
 		home.OnlineRequested += ShowOnline;

@@ -89,6 +89,8 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 	private bool _editorOpened;
 	private bool _modsOpened;
 	private bool _spawnsOpened;
+	// Set when the user agrees to install: the setup page then stands in for the screen asked for.
+	private bool _installAsked;
 	private CommandsViewModel? _commandPage;
 	private string _statusText = "";
 	private string _detailText = "";
@@ -423,8 +425,8 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 	/// </summary>
 	public bool ConsumeModsOpen()
 	{
-		bool open = _modsOpened;
-		_modsOpened = false;
+		bool open = _modsOpened || _installAsked;
+		_modsOpened = _installAsked = false;
 		return open;
 	}
 
@@ -447,8 +449,8 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 
 	public bool ConsumeSpawnsOpen()
 	{
-		bool open = _spawnsOpened;
-		_spawnsOpened = false;
+		bool open = _spawnsOpened || _installAsked;
+		_spawnsOpened = _installAsked = false;
 		return open;
 	}
 
@@ -672,8 +674,8 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 
 	public bool ConsumeEditorOpen()
 	{
-		bool open = _editorOpened;
-		_editorOpened = false;
+		bool open = _editorOpened || _installAsked;
+		_editorOpened = _installAsked = false;
 		return open;
 	}
 
@@ -683,6 +685,7 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 	/// </summary>
 	private bool EnsureInstalled(string action)
 	{
+		_installAsked = false;
 		if (SelectedServer != null)
 		{
 			return true;
@@ -693,6 +696,7 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 			"Install a server", MessageBoxButton.YesNo);
 		if (choice == MessageBoxResult.Yes)
 		{
+			_installAsked = true;
 			RunInstall();
 		}
 		return false;

@@ -954,12 +954,12 @@ public partial class MainWindow : FluentWindow
     private static bool IsCaptionControl(DependencyObject? node)
     {
         // Walks up the visual tree, so a click on any part of a button's template still counts as
-        // the button.
+        // the button. A link or other text element is not in the visual tree and is left to itself.
         while (node != null)
         {
             if (node is System.Windows.Controls.Primitives.ButtonBase or System.Windows.Controls.TextBox or System.Windows.Controls.Primitives.TextBoxBase or System.Windows.Controls.PasswordBox
                 or System.Windows.Controls.ComboBox or System.Windows.Controls.Slider or System.Windows.Controls.Primitives.ScrollBar
-                or System.Windows.Controls.Primitives.Thumb)
+                or System.Windows.Controls.Primitives.Thumb or ContentElement)
             {
                 return true;
             }

@@ -55,18 +55,8 @@ public class FluentWindow : Window
         }
     }
 
-    /// <summary>No backdrop material here: None lets a picture show through, any other paints the theme background.</summary>
-    private void PaintBackdrop()
-    {
-        if (WindowBackdropType == WindowBackdropType.None)
-        {
-            Background = Brushes.Transparent;
-        }
-        else
-        {
-            SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
-        }
-    }
+    /// <summary>No backdrop material here: with a backdrop or none, the window paints the theme background.</summary>
+    private void PaintBackdrop() => SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
 }
 
 public class TitleBar : ContentControl

@@ -1,11 +1,13 @@
 /*
  * Stand-in for WPF-UI's NavigationView (not the real library): a pane of item buttons, each with
- * its icon, beside a frame that shows the page it is handed.
+ * its icon, beside a frame that shows the page it is handed; the minimal mode adds a button that
+ * opens and closes the pane.
  */
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using Wpf.Ui.Abstractions;
 
 namespace Wpf.Ui.Controls;
@@ -21,6 +23,7 @@ public class NavigationView : ContentControl
     private readonly StackPanel _menu = new();
     private readonly StackPanel _footer = new();
     private readonly DockPanel _pane = new();
+    private readonly Button _toggle = new() { Content = "\u2630", VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(4) };
     private readonly Frame _page = new() { NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden, JournalOwnership = System.Windows.Navigation.JournalOwnership.OwnsJournal };
 
     public NavigationView()
@@ -29,7 +32,10 @@ public class NavigationView : ContentControl
         _pane.Children.Add(_footer);
         _pane.Children.Add(new ScrollViewer { Content = _menu, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         var root = new DockPanel();
+        DockPanel.SetDock(_toggle, Dock.Left);
         DockPanel.SetDock(_pane, Dock.Left);
+        _toggle.Click += (_, _) => IsPaneOpen = !IsPaneOpen;
+        root.Children.Add(_toggle);
         root.Children.Add(_pane);
         root.Children.Add(_page);
         Content = root;
@@ -76,7 +82,9 @@ public class NavigationView : ContentControl
 
     public bool ReplaceContent(object? page)
     {
-        // A Page may stand only in a Window or a Frame; the Frame keeps no back history.
+        // A Page may stand only in a Window or a Frame; the Frame keeps no back history and passes
+        // on no text colour, so the page takes the theme's.
+        (page as FrameworkElement)?.SetResourceReference(TextElement.ForegroundProperty, "TextFillColorPrimaryBrush");
         _page.Navigate(page);
         return true;
     }
@@ -86,6 +94,7 @@ public class NavigationView : ContentControl
         // The minimal mode hides a closed pane; the left mode folds it to its compact width.
         _pane.Width = IsPaneOpen ? OpenPaneLength : CompactPaneLength;
         _pane.Visibility = !IsPaneOpen && PaneDisplayMode == NavigationViewPaneDisplayMode.LeftMinimal ? Visibility.Collapsed : Visibility.Visible;
+        _toggle.Visibility = PaneDisplayMode == NavigationViewPaneDisplayMode.LeftMinimal ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private static void Fill(StackPanel panel, IEnumerable<object> items, NotifyCollectionChangedEventArgs e)

@@ -80,6 +80,8 @@ public class InstallTests
         Assert.Throws<FileNotFoundException>(() => ServerInstaller.StartServerAttached(new SetupState { InstallRoot = state.InstallRoot + "-missing" }));
 
         using var server = ServerInstaller.StartServerAttached(state);
+        using var exited = new ManualResetEventSlim();
+        server.Exited += (_, _) => exited.Set();
         var boot = new ServerBootProgress();
         while (!boot.Finished && server.StandardOutput.ReadLine() is { } line) boot.Observe(line, out _, out _, out _);
         StdinTransport.Send(server, "players");
@@ -87,6 +89,7 @@ public class InstallTests
         StdinTransport.Send(server, "quit");
 
         Assert.True(server.WaitForExit(10_000));
+        Assert.True(exited.Wait(10_000));
         Assert.Equal(("Players connected (0):", 0), (answer, server.ExitCode));
     }
 
