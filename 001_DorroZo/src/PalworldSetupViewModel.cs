@@ -174,7 +174,7 @@ public partial class PalworldSetupViewModel : ObservableObject
         ShowStep(Step - 1);
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task Next()
     {
         // The button text picks the action. Cancel stops a running install. Close (after finish,

@@ -256,7 +256,7 @@ public partial class SetupViewModel : ObservableObject
         ShowStep(Step - 1);
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task Next()
     {
         // Next also serves as Cancel and Close. It keys on the button text set by ShowStep or

@@ -24,7 +24,7 @@ public partial class ValheimSetupViewModel
         ShowStep(Step - 1);
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     async Task Next()
     {
         // On the progress page the Next button acts as Cancel. Cancelling makes RunInstallAsync

@@ -18,7 +18,7 @@ public class InstallTests
     [Fact]
     public async Task InstallRunsSteamCmdAndReportsItsProgress()
     {
-        var state = new SetupState { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), MemoryGb = 6 };
+        var state = new SetupState { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), MemoryGb = 6, BetaBranch = "unstable" };
         Directory.CreateDirectory(state.SteamCmdDir);
         File.Copy(Stub(), Path.Combine(state.SteamCmdDir, "steamcmd"));
         var log = new Collect<string>();
@@ -29,6 +29,7 @@ public class InstallTests
         Assert.Contains(gauge.Items, s => s.Percent == 50 && s.BytesDone == 512 && s.BytesTotal == 1024);
         Assert.Equal(100, gauge.Items[^1].Percent);
         Assert.Contains("-Xmx6g", File.ReadAllText(Path.Combine(state.ServerDir, "StartServer64.bat")));
+        Assert.Contains("+app_update 380870 -beta unstable validate", File.ReadAllText(Path.Combine(state.InstallRoot, "Update-PZServer.bat")));
         Assert.Contains(ServerFiles.ListInstalled(), known => known.State.InstallRoot == state.InstallRoot);
     }
 
@@ -55,6 +56,25 @@ public class InstallTests
 
         Assert.Equal(("north", 17000), (loaded!.ServerName, loaded.GamePort));
         Assert.Null(ServerInstaller.Load(root + "-missing"));
+    }
+
+    [Fact]
+    public void ClosedToThePublicIsReadBackOffWhenTheInstallIsImported()
+    {
+        var state = new SetupState { InstallRoot = Path.Combine(Path.GetTempPath(), "dorrozo-" + Guid.NewGuid().ToString("N")), ServerName = "dorrozo-" + Guid.NewGuid().ToString("N"), OpenToPublic = false };
+        Directory.CreateDirectory(state.ServerDir);
+        File.WriteAllText(Path.Combine(state.ServerDir, "StartServer64.bat"), "");
+        File.WriteAllText(Path.Combine(state.ServerDir, "Start-" + state.ServerName + ".bat"), "");
+        try
+        {
+            new ServerInstaller().ApplySettings(state);
+
+            Assert.False(ServerFiles.ImportExisting(state.InstallRoot).OpenToPublic);
+        }
+        finally
+        {
+            File.Delete(state.IniPath);
+        }
     }
 
     [Fact]
