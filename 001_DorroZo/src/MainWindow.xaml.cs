@@ -1108,7 +1108,8 @@ public partial class MainWindow : FluentWindow
 
     public void ShowPalworldSetup(bool settings)
     {
-        _palworld ??= new PalworldSetupViewModel { DialogOwner = this };
+        // A new view model shows the saved server as it is now, unless an install is running.
+        if (_palworld is not { IsInstalling: true }) _palworld = new PalworldSetupViewModel { DialogOwner = this };
         _palworld.DialogOwner = this;
         // Removing before adding keeps repeated opens from stacking duplicate handlers.
         _palworld.Closed -= PalworldClosed;
@@ -1134,9 +1135,10 @@ public partial class MainWindow : FluentWindow
     internal void ShowWorkshopInstall(WorkshopProfile game)
     {
         // Refreshing the setup state first means the new page shows the current install status.
-        game.Setup.Refresh();
+        var setup = game.Setup;
+        setup.Refresh();
         var page = new WorkshopSetupPage();
-        page.Open(game.Setup);
+        page.Open(setup);
         RootNavigation.ReplaceContent(page);
         MarkActive(ScreenId.Install);
     }
@@ -1162,7 +1164,7 @@ public partial class MainWindow : FluentWindow
     /// <summary>Opens the Valheim setup page on its install step.</summary>
     public void ShowValheimSetup()
     {
-        _valheim ??= new ValheimSetupViewModel { DialogOwner = this };
+        if (_valheim is not { IsInstalling: true }) _valheim = new ValheimSetupViewModel { DialogOwner = this };
         _valheim.DialogOwner = this;
         _valheim.Closed -= ValheimClosed;
         _valheim.Closed += ValheimClosed;

@@ -51,9 +51,9 @@ internal sealed class WorkshopProfile : IGameProfile
     internal WorkshopSpec Spec => _spec;
     internal WorkshopHomeViewModel HomeView { get; }
     /// <summary>
-    /// Created on first access only; later reads return the same instance.
+    /// Made again from the saved server on each read, unless an install is running in the last one.
     /// </summary>
-    internal WorkshopSetupViewModel Setup => _setup ??= new WorkshopSetupViewModel(this);
+    internal WorkshopSetupViewModel Setup => _setup is { Busy: true } ? _setup : _setup = new WorkshopSetupViewModel(this);
     internal WorkshopLauncher Launch { get; }
     internal WorkshopModInfo ModsSupport { get; }
 
