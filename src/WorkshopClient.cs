@@ -42,7 +42,8 @@ internal static class WorkshopClient
     private static IEnumerable<string> Libraries()
     {
         string saved = AppSettings.Load().SteamInstall;
-        IEnumerable<string> roots = ClientTweaks.SteamLibraryRoots();
+        // Steam's install is found through the registry, which only Windows has.
+        IEnumerable<string> roots = OperatingSystem.IsWindows() ? ClientTweaks.SteamLibraryRoots() : [];
         if (!string.IsNullOrWhiteSpace(saved))
         {
             roots = roots.Prepend(saved);
@@ -154,7 +155,7 @@ internal static class WorkshopClient
 
     /// <summary>
     /// Client mods on this PC: Steam's copies (subscriptions and server downloads) and the mod
-    /// folders in the Zomboid mods and Workshop folders.
+    /// folders in the Zomboid mods and Workshop folders and in the saved client mods folder.
     /// </summary>
     public static List<ClientModHit> EnumerateClientMods()
     {
@@ -170,7 +171,9 @@ internal static class WorkshopClient
             }
         }
         string zomboid = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Zomboid");
-        foreach (string folder in new[] { Path.Combine(zomboid, "mods"), Path.Combine(zomboid, "Workshop") }.Where(Directory.Exists))
+        // The client mods folder chosen on the Client mods page is listed beside the game's own.
+        foreach (string folder in new[] { Path.Combine(zomboid, "mods"), Path.Combine(zomboid, "Workshop"), AppSettings.Load().ClientModsFolder }
+                     .Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             foreach (string mod in ModFolders(folder))
             {

@@ -203,7 +203,7 @@ public partial class EditorViewModel : ObservableObject
     partial void OnOnlyUnusualChanged(bool value) => Rebuild();
 
     [ObservableProperty]
-    private string selectedTab = "Quick setup";
+    private string selectedTab = "";
 
     /// <summary>
     /// Handles every tab switch, including the first one set by the constructor.
@@ -570,10 +570,11 @@ public partial class EditorViewModel : ObservableObject
         var preset = SelectedPreset.Preset;
         var pending = new List<(SettingRow Row, string To)>();
         // Expand turns the *LootNew wildcard into one change per LootNew row. Changes for keys
-        // this server lacks, and changes equal to the current value, are dropped.
+        // this server lacks, and changes equal to the current value, are dropped. A key with no
+        // section is the ini's, else a root key of the rules file.
         foreach (var change in Expand(preset))
         {
-            var row = FindExact(change.Section, change.Key);
+            var row = FindExact(change.Section, change.Key) ?? (change.Section.Length == 0 ? FindExact("SandboxVars", change.Key) : null);
             if (row != null && !EditorForm.SameValue(row.Value, change.Value)) pending.Add((row, change.Value));
         }
 

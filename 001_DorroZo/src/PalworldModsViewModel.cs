@@ -342,7 +342,7 @@ public partial class PalworldModsViewModel : ObservableObject
         // turned on.
         CheckDependencies();
         if (_server == null) return;
-        var wanted = new HashSet<string>(_rows.Where(row => row.PackageName.Length > 0).Select(row => row.PackageName), StringComparer.OrdinalIgnoreCase);
+        var wanted = new HashSet<string>(_rows.Where(row => row.Enabled && row.PackageName.Length > 0).Select(row => row.PackageName), StringComparer.OrdinalIgnoreCase);
         var added = 0;
         foreach (var row in _rows.Where(row => row.Folder.Length > 0 && Directory.Exists(row.Folder)))
         {

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace DorroZo.Tests;
 
+[Collection("app settings")]
 public class StartTests
 {
     /// <summary>The app's data folder (LocalApplicationData) goes to a fresh temp folder for the whole run.</summary>

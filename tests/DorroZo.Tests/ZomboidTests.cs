@@ -3,6 +3,7 @@ using Xunit;
 
 namespace DorroZo.Tests;
 
+[Collection("app settings")]
 public class ZomboidTests
 {
     private static string Write(string name, string text)
@@ -64,5 +65,17 @@ public class ZomboidTests
         var found = new WorkshopMod { WorkshopId = "2392709985" };
         WorkshopClient.ApplyInstalledFiles(found);
         Assert.Equal(["tsarslib", "ModManager", "Brita", "Tsar Town", "Tsar's Common Library"], found.ModIds.Concat(found.Requires).Concat(found.MapFolders).Append(found.Title));
+    }
+
+    [Fact]
+    public void ModsInTheSavedClientModsFolderAreListed()
+    {
+        var folder = Path.GetDirectoryName(Write("readme.txt", ""))!;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "Hydrocraft")).FullName, "mod.info"), "name=Hydrocraft\nid=Hydrocraft\n");
+        var settings = AppSettings.Load();
+        settings.ClientModsFolder = folder;
+        settings.Save();
+
+        Assert.Contains(WorkshopClient.EnumerateClientMods(), hit => hit.Path == Path.Combine(folder, "Hydrocraft") && hit.Title == "Hydrocraft" && hit.Source == "Local");
     }
 }
