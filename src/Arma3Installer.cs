@@ -223,10 +223,13 @@ internal static class Arma3Installer
         File.WriteAllText(server.SettingsPath, JsonSerializer.Serialize(server, Json()));
     }
 
-    /// <summary>Adds the mod folder @name to the mod line once and saves the settings.</summary>
+    /// <summary>
+    /// Adds the mod folder @name, or a folder's path from the server root such as
+    /// !Workshop\@name, to the mod line once and saves the settings.
+    /// </summary>
     public static void EnableMod(Arma3Server server, string name)
     {
-        var folder = "@" + name.Trim().TrimStart('@');
+        var folder = name.IndexOfAny(['\\', '/']) >= 0 ? name.Trim() : "@" + name.Trim().TrimStart('@');
         var mods = server.ModLine.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         if (!mods.Contains(folder, StringComparer.OrdinalIgnoreCase)) mods.Add(folder);
         server.ModLine = string.Join(";", mods);

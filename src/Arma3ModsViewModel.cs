@@ -45,7 +45,7 @@ public partial class Arma3ModsViewModel : ObservableObject
             return;
         }
         foreach (var folder in new[] { root, Path.Combine(root, "!Workshop") }.Where(Directory.Exists).SelectMany(folder => Directory.GetDirectories(folder, "@*")))
-            Mods.Add(Path.GetFileName(folder));
+            Mods.Add(Path.GetRelativePath(root, folder));
         Status = Mods.Count == 0 ? "No @ mod folders are in " + root + "." : Mods.Count + " mod folder(s) in " + root + ".";
     }
 

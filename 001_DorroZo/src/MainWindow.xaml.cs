@@ -239,13 +239,13 @@ public partial class MainWindow : FluentWindow
 
     public void ShowFindMods()
     {
-        // Does nothing until ShowMods has run; clearing _findFromClient aims BackFromFind at the
-        // server list.
+        // Does nothing until ShowMods has run; clearing the other finders' flags aims BackFromFind
+        // at the server list.
         if (_mods == null)
         {
             return;
         }
-        _findFromClient = false;
+        _findFromClient = _findPalworld = _findValheim = false;
         var page = new FindModsPage();
         page.Open(_mods.CreateFinder());
         RootNavigation.ReplaceContent(page);
@@ -269,6 +269,7 @@ public partial class MainWindow : FluentWindow
             return;
         }
         _findFromClient = true;
+        _findPalworld = _findValheim = false;
         var page = new FindModsPage();
         page.Open(_client.CreateFinder());
         RootNavigation.ReplaceContent(page);
@@ -291,10 +292,10 @@ public partial class MainWindow : FluentWindow
         {
             return;
         }
-        // Clearing _findFromClient here keeps the client branch of BackFromFind from catching this
+        // Clearing the other flags here keeps their branches of BackFromFind from catching this
         // return.
         _findPalworld = true;
-        _findFromClient = false;
+        _findFromClient = _findValheim = false;
         var page = new FindModsPage();
         page.Open(_palMods.CreateFinder());
         RootNavigation.ReplaceContent(page);
@@ -396,6 +397,7 @@ public partial class MainWindow : FluentWindow
             return;
         }
         _findValheim = true;
+        _findFromClient = _findPalworld = false;
         var page = new ValheimFindPage();
         page.Open(_valheimMods.CreateFinder());
         RootNavigation.ReplaceContent(page);

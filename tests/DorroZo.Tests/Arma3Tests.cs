@@ -47,8 +47,9 @@ public class Arma3Tests
         var server = NewServer();
         Arma3Installer.EnableMod(server, "ace");
         Arma3Installer.EnableMod(server, "@ace");
+        Arma3Installer.EnableMod(server, Path.Combine("!Workshop", "@cba"));
 
-        Assert.Equal("@ace", server.ModLine);
+        Assert.Equal("@ace;" + Path.Combine("!Workshop", "@cba"), server.ModLine);
         Assert.Contains("-mod=@ace", Arma3Installer.LaunchArguments(server));
     }
 
