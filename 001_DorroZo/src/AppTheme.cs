@@ -525,8 +525,8 @@ internal static class AppTheme
         // to Dark.
         return ApplicationThemeManager.GetSystemTheme() switch
         {
-            SystemTheme.Light or SystemTheme.Glow or SystemTheme.HC2 or SystemTheme.HCWhite => ApplicationTheme.Light,
-            SystemTheme.CapturedMotion or SystemTheme.Sunrise or SystemTheme.Flow => ApplicationTheme.HighContrast,
+            SystemTheme.Light or SystemTheme.Sunrise or SystemTheme.Flow => ApplicationTheme.Light,
+            SystemTheme.HC1 or SystemTheme.HC2 or SystemTheme.HCBlack or SystemTheme.HCWhite => ApplicationTheme.HighContrast,
             _ => ApplicationTheme.Dark
         };
     }
