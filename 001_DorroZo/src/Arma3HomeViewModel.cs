@@ -397,16 +397,16 @@ public partial class Arma3HomeViewModel : ObservableObject, IHomeScreen
     private void Restart()
     {
         var process = _process;
-        // With no live process, Restart is a plain start. Otherwise it sets the flag and stops,
-        // and OnProcessExited performs the start.
+        // With no live process, Restart is a plain start. Otherwise it stops and then sets the
+        // flag, which StopServer clears for a plain stop, and OnProcessExited performs the start.
         if (process is null || process.HasExited)
         {
             StartSelected();
             return;
         }
 
-        _restartWhenStopped = true;
         StopServer();
+        _restartWhenStopped = true;
     }
 
     [RelayCommand]
@@ -479,8 +479,8 @@ public partial class Arma3HomeViewModel : ObservableObject, IHomeScreen
         {
             // BeginBoot runs before the launch so the caption and timer start at once. If the
             // launch throws, the catch hides the caption again with EndBoot(hide: true).
-            BeginBoot();
             Note("Starting " + server.Hostname + "…");
+            BeginBoot();
             var process = Arma3Profile.Instance.Launch.StartAttached();
             // Output and error lines arrive on worker threads. Note posts itself onto the UI
             // thread and drops the null that marks the end of a stream.
@@ -493,6 +493,7 @@ public partial class Arma3HomeViewModel : ObservableObject, IHomeScreen
                 try { _ui.BeginInvoke(OnProcessExited); }
                 catch { }
             };
+            _process?.Dispose();
             _process = process;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -541,6 +542,7 @@ public partial class Arma3HomeViewModel : ObservableObject, IHomeScreen
             return;
         }
 
+        _restartWhenStopped = false;
         _stopRequested = true;
         // StopAsync reports through Note and is not awaited. Cleanup happens later in
         // OnProcessExited.
@@ -610,7 +612,7 @@ public partial class Arma3HomeViewModel : ObservableObject, IHomeScreen
     {
         // Only the first non-empty line noted while the caption is visible and uptime is off
         // switches to uptime mode. Later lines return at once.
-        if (_uptime || !BootVisible || line.Length == 0)
+        if (_uptime || !BootVisible || !_clock.IsEnabled || line.Length == 0)
             return;
         _uptime = true;
         UptimeMode = true;
