@@ -132,7 +132,17 @@ public partial class ClientModsViewModel : ObservableObject
         }
 
         // Recursive delete of the mod folder and everything inside it.
-        Directory.Delete(row.Path, true);
+        try
+        {
+            Directory.Delete(row.Path, true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Reload();
+            Status = "Could not remove " + name + ": " + ex.Message;
+            return;
+        }
+
         Reload();
         Status = "Removed " + name + ".";
     }
