@@ -115,12 +115,23 @@ internal static class CustomThemes
             return null;
         }
 
-        Directory.CreateDirectory(Folder);
-        // The copy is named by the theme id, so a new picture of the same type replaces the old
-        // copy.
-        var target = Path.Combine(Folder, id + extension);
-        File.Copy(source, target, overwrite: true);
-        return target;
+        try
+        {
+            Directory.CreateDirectory(Folder);
+            // The copy is named by the theme id, so a new picture of the same type replaces the old
+            // copy.
+            var target = Path.Combine(Folder, id + extension);
+            if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(target),
+                    StringComparison.OrdinalIgnoreCase))
+                return target;
+            File.Copy(source, target, overwrite: true);
+            return target;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            error = "That picture could not be kept.";
+            return null;
+        }
     }
 
     /// <summary>Removes the copied picture when a theme is let go. A missing file is no matter.</summary>
