@@ -788,6 +788,7 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 			BeginBootProgress();
 			AppendConsole("Starting " + server.State.ServerName + "…");
 			Process process = ProjectZomboidProfile.Instance.Launch.StartAttached();
+			_process?.Dispose();
 			_process = process;
 			ServerSession.Running = true;
 			// These handlers run on background threads, which is why AppendConsole only queues and
@@ -848,6 +849,7 @@ public partial class HomeViewModel : ObservableObject, IHomeScreen
 
 		try
 		{
+			_restartWhenStopped = false;
 			_process.Kill(entireProcessTree: true);
 			ServerSession.Running = false;
 			AppendConsole("Stopped the server.");
