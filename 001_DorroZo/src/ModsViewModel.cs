@@ -151,8 +151,20 @@ public sealed partial class ModsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // On failure Publish is not called again, so rows keep the "Looking up…" title and
-            // _extraModIds stays empty.
+            // On failure rows that were not looked up keep the "Looking up…" title, and Mods= ids
+            // no row supplies are kept as extra ids so saving does not lose them.
+            _installed.RemoveAll(m => m.WorkshopId.Length == 0);
+            _extraModIds.Clear();
+            var supplied = EnabledIds();
+            _extraModIds.AddRange(modIds.Where(id => !supplied.Contains(id)));
+            if (_extraModIds.Count > 0)
+            {
+                var row = new WorkshopMod { WorkshopId = "", Title = "Mod ids with no matching workshop item" };
+                row.ModIds.AddRange(_extraModIds);
+                _installed.Add(row);
+            }
+
+            Publish();
             Status = $"Could not look up names: {ex.Message}";
         }
     }
