@@ -475,13 +475,21 @@ public partial class PalworldHomeViewModel : ObservableObject, IHomeScreen
 		var destination = PalworldProfile.Instance.Backups.Destination(server, DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture));
 		// CopyDirectory creates the target folders itself and overwrites files that are already
 		// there.
-		CopyDirectory(saves, Path.Combine(destination, "world"));
-		if (File.Exists(server.IniPath))
+		try
 		{
-			Directory.CreateDirectory(destination);
-			// The settings file keeps its own name next to the world folder and overwrites an
-			// earlier copy.
-			File.Copy(server.IniPath, Path.Combine(destination, Path.GetFileName(server.IniPath)), true);
+			CopyDirectory(saves, Path.Combine(destination, "world"));
+			if (File.Exists(server.IniPath))
+			{
+				Directory.CreateDirectory(destination);
+				// The settings file keeps its own name next to the world folder and overwrites an
+				// earlier copy.
+				File.Copy(server.IniPath, Path.Combine(destination, Path.GetFileName(server.IniPath)), true);
+			}
+		}
+		catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+		{
+			Tell(error.Message, "Back up the world");
+			return;
 		}
 		Tell("Saved a copy of the world.\r\n\r\n" + destination, "Back up the world");
 	}
@@ -681,6 +689,7 @@ public partial class PalworldHomeViewModel : ObservableObject, IHomeScreen
 			process.Exited += (_, _) => _ui.BeginInvoke(OnProcessExited);
 			// _process is set before ApplyConsoleAppearance, so RefreshRunning sees the new
 			// process and marks the page as running.
+			_process?.Dispose();
 			_process = process;
 			process.BeginOutputReadLine();
 			process.BeginErrorReadLine();
@@ -729,6 +738,7 @@ public partial class PalworldHomeViewModel : ObservableObject, IHomeScreen
 		}
 		// The flag is set before the stop begins, so the Exited handler logs the stop; the
 		// returned task is not awaited, so this method returns at once.
+		_restartWhenStopped = false;
 		_stopRequested = true;
 		AppendConsole("Sending Shutdown so the world can save…");
 		PalworldProfile.Instance.StopProcessAsync(process, line => AppendConsole(line), 20000);
