@@ -392,8 +392,9 @@ internal sealed class PalworldProfile : IGameProfile
             }
 
             // Warns when the PvP kill drop is off but the item differs from PlayerDropItem or the
-            // amount differs from 1; for example off, PlayerDropItem and 3 warns.
-            if (IsFalse(values, "bAdditionalDropItemWhenPlayerKillingInPvPMode") && (!Text(values, "AdditionalDropItemWhenPlayerKillingInPvPMode").Equals("PlayerDropItem", StringComparison.OrdinalIgnoreCase) || !IsHours(Text(values, "AdditionalDropItemNumWhenPlayerKillingInPvPMode"), 1)))
+            // amount differs from 1; for example off, PlayerDropItem and 3 warns. A missing item
+            // counts as PlayerDropItem.
+            if (IsFalse(values, "bAdditionalDropItemWhenPlayerKillingInPvPMode") && ((Text(values, "AdditionalDropItemWhenPlayerKillingInPvPMode") is { Length: > 0 } dropItem && !dropItem.Equals("PlayerDropItem", StringComparison.OrdinalIgnoreCase)) || !IsHours(Text(values, "AdditionalDropItemNumWhenPlayerKillingInPvPMode"), 1)))
             {
                 warnings.Add("The PvP drop item and amount are ignored while the PvP kill drop is off.");
             }
