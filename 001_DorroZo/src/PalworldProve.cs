@@ -46,7 +46,7 @@ internal static class PalworldProve
         // The log is opened in append mode, so repeated runs in one folder build up a single
         // prove.log, and AutoFlush keeps lines written even if the server or a step fails partway.
         using var log = new StreamWriter(logPath, true, Encoding.UTF8) { AutoFlush = true };
-        void Out(string text) { string line = DateTime.Now.ToString("HH:mm:ss") + "  " + text; Console.WriteLine(line); log.WriteLine(line); }
+        void Out(string text) { string line = DateTime.Now.ToString("HH:mm:ss") + "  " + text; lock (log) { Console.WriteLine(line); log.WriteLine(line); } }
 
         string marker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorroZo", "palworld-install.txt");
         // The marker's text is read before any step runs, because steps use the same services as
@@ -150,7 +150,7 @@ internal static class PalworldProve
         var lines = new System.Collections.Generic.List<string>();
         // Every output line is kept for the readiness search, but only lines mentioning mods, the
         // REST API or the running message are logged, so the log stays short.
-        void Seen(string? text) { if (text != null) { lines.Add(text); if (text.Contains("mod", StringComparison.OrdinalIgnoreCase) || text.Contains("REST API", StringComparison.OrdinalIgnoreCase) || text.Contains("Running Palworld", StringComparison.OrdinalIgnoreCase)) line(text); } }
+        void Seen(string? text) { if (text != null) { lock (lines) lines.Add(text); if (text.Contains("mod", StringComparison.OrdinalIgnoreCase) || text.Contains("REST API", StringComparison.OrdinalIgnoreCase) || text.Contains("Running Palworld", StringComparison.OrdinalIgnoreCase)) line(text); } }
         proc.OutputDataReceived += (_, e) => Seen(e.Data);
         proc.ErrorDataReceived += (_, e) => Seen(e.Data);
         proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
@@ -160,7 +160,7 @@ internal static class PalworldProve
         // running line appears.
         while (DateTime.UtcNow < end && !proc.HasExited && !ready)
         {
-            ready = lines.Exists(t => t.Contains("Running Palworld dedicated server", StringComparison.OrdinalIgnoreCase));
+            lock (lines) ready = lines.Exists(t => t.Contains("Running Palworld dedicated server", StringComparison.OrdinalIgnoreCase));
             if (!ready) System.Threading.Thread.Sleep(300);
         }
         line(ready ? "Server reported it is up." : "No ready line.");
@@ -245,14 +245,14 @@ internal static class PalworldProve
         var lines = new System.Collections.Generic.List<string>();
         // Both output streams feed the same list, which the wait loop below searches for the
         // running line.
-        proc.OutputDataReceived += (_, e) => { if (e.Data != null) { lines.Add(e.Data); line(e.Data); } };
-        proc.ErrorDataReceived += (_, e) => { if (e.Data != null) { lines.Add(e.Data); line(e.Data); } };
+        proc.OutputDataReceived += (_, e) => { if (e.Data != null) { lock (lines) lines.Add(e.Data); line(e.Data); } };
+        proc.ErrorDataReceived += (_, e) => { if (e.Data != null) { lock (lines) lines.Add(e.Data); line(e.Data); } };
         proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
         var readyAt = DateTime.UtcNow.AddMinutes(3);
         bool ready = false;
         while (DateTime.UtcNow < readyAt && !proc.HasExited && !ready)
         {
-            ready = lines.Exists(t => t.Contains("Running Palworld dedicated server", StringComparison.OrdinalIgnoreCase));
+            lock (lines) ready = lines.Exists(t => t.Contains("Running Palworld dedicated server", StringComparison.OrdinalIgnoreCase));
             if (!ready) System.Threading.Thread.Sleep(300);
         }
         if (proc.HasExited) { line("Process exited before a command could be sent. Code " + proc.ExitCode); return 3; }
