@@ -278,10 +278,14 @@ internal static class PalworldRest
         var match = players.FirstOrDefault(player =>
             player.Name.Equals(rest, StringComparison.OrdinalIgnoreCase) ||
             player.UserId.Equals(rest, StringComparison.OrdinalIgnoreCase) ||
-            player.PlayerId.Equals(rest, StringComparison.OrdinalIgnoreCase) ||
-            player.Name.Equals(head, StringComparison.OrdinalIgnoreCase) ||
-            player.UserId.Equals(head, StringComparison.OrdinalIgnoreCase) ||
-            player.PlayerId.Equals(head, StringComparison.OrdinalIgnoreCase));
+            player.PlayerId.Equals(rest, StringComparison.OrdinalIgnoreCase));
+        if (match.Name is null)
+        {
+            match = players.FirstOrDefault(player =>
+                player.Name.Equals(head, StringComparison.OrdinalIgnoreCase) ||
+                player.UserId.Equals(head, StringComparison.OrdinalIgnoreCase) ||
+                player.PlayerId.Equals(head, StringComparison.OrdinalIgnoreCase));
+        }
 
         string userId;
         string message = "";
