@@ -134,8 +134,8 @@ internal static class PalworldSettingsFile
     }
 
     /// <summary>
-    /// ValueStart is the index just after '=' in the scanned line, so Rewrite can splice a new
-    /// value over the old one.
+    /// ValueStart is the index just after '=' and any whitespace following it in the scanned line,
+    /// so Rewrite can splice a new value over the old one.
     /// </summary>
     private readonly struct Token
     {
@@ -224,6 +224,8 @@ internal static class PalworldSettingsFile
             if (i >= line.Length) break;
             string key = line[start..i].Trim();
             i++;
+            while (i < line.Length && char.IsWhiteSpace(line[i]))
+                i++;
             int valueStart = i;
             string raw = ReadRaw(line, ref i);
             if (key.Length > 0)
