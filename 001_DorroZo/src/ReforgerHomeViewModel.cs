@@ -450,9 +450,10 @@ public partial class ReforgerHomeViewModel : ObservableObject, IHomeScreen
             return;
         }
 
-        // The flag must be set before stopping, because the relaunch happens in OnProcessExited.
-        _restartWhenStopped = true;
+        // The flag is set after StopServer, which clears it for a plain stop; the relaunch happens
+        // in OnProcessExited, which the dispatcher runs after this command.
         StopServer();
+        _restartWhenStopped = true;
     }
 
     [RelayCommand]
@@ -543,6 +544,7 @@ public partial class ReforgerHomeViewModel : ObservableObject, IHomeScreen
                 }
             };
             // Stored before RefreshRunning so IsRunning and the button text see the new process.
+            _process?.Dispose();
             _process = process;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -593,6 +595,7 @@ public partial class ReforgerHomeViewModel : ObservableObject, IHomeScreen
             return;
         }
 
+        _restartWhenStopped = false;
         _stopRequested = true;
         // Not awaited: this returns at once, with progress reported through Note within a 20000 ms
         // budget, and the exit path finishes the work.
@@ -729,7 +732,7 @@ public partial class ReforgerHomeViewModel : ObservableObject, IHomeScreen
         while (_lines.Count > _maxConsoleLines) _lines.Dequeue();
         // The first non-empty note while the boot panel is up switches to uptime mode and restarts
         // the clock from now.
-        if (!_uptime && BootVisible && text.Length > 0)
+        if (!_uptime && BootVisible && text.Length > 0 && _process is { HasExited: false })
         {
             _uptime = true;
             UptimeMode = true;
