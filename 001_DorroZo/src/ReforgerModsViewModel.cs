@@ -176,11 +176,14 @@ public partial class ReforgerModsViewModel : ObservableObject
             return;
         }
 
-        // A clipboard failure is swallowed so the workshop still opens and the status is still
-        // set.
-        try { System.Windows.Clipboard.SetText(list); } catch { }
+        // A clipboard failure does not stop the workshop opening; the status then says the GUIDs
+        // were not copied.
+        var copied = true;
+        try { System.Windows.Clipboard.SetText(list); } catch { copied = false; }
         ModUi.OpenUrl(WorkshopUrl);
-        this.Status = "Players receive this list from the server. The GUIDs are copied, and the Bohemia Workshop is open so they can subscribe there. This app does not copy files into the game.";
+        this.Status = copied
+            ? "Players receive this list from the server. The GUIDs are copied, and the Bohemia Workshop is open so they can subscribe there. This app does not copy files into the game."
+            : "Players receive this list from the server. The GUIDs could not be copied because the clipboard is busy, but the Bohemia Workshop is open so they can subscribe there. This app does not copy files into the game.";
     }
 
     [RelayCommand]
