@@ -262,8 +262,8 @@ internal static class ReforgerProve
             ReforgerInstaller.WriteFiles(server, false);
             proc = ReforgerInstaller.StartAttached(server);
             var output = new StringBuilder();
-            proc.OutputDataReceived += (_, e) => { if (e.Data != null) output.AppendLine(e.Data); };
-            proc.ErrorDataReceived += (_, e) => { if (e.Data != null) output.AppendLine(e.Data); };
+            proc.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            proc.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
 
@@ -273,7 +273,8 @@ internal static class ReforgerProve
             while (DateTime.UtcNow < deadline && !proc.HasExited)
             {
                 Thread.Sleep(500);
-                var current = output.ToString();
+                string current;
+                lock (output) current = output.ToString();
                 if (current.Contains("Failed to load server config", StringComparison.OrdinalIgnoreCase)) break;
                 if (current.Contains("Entered online game state", StringComparison.Ordinal))
                 {
@@ -283,7 +284,8 @@ internal static class ReforgerProve
             }
 
             log.WriteLine("entered online: " + onlineState);
-            var text = output.ToString();
+            string text;
+            lock (output) text = output.ToString();
             log.WriteLine("live output chars: " + text.Length);
             log.WriteLine("live exited during wait: " + proc.HasExited);
             log.WriteLine("profile folder: " + Directory.Exists(server.ProfileDir));
@@ -312,6 +314,10 @@ internal static class ReforgerProve
                 // the error line above stays the logged outcome.
                 try { proc.Kill(true); } catch { }
             }
+        }
+        finally
+        {
+            proc?.Dispose();
         }
     }
 
