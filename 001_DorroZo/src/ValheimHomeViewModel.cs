@@ -309,6 +309,7 @@ public partial class ValheimHomeViewModel : ObservableObject, IHomeScreen
 			};
 			// Handlers are attached and _process is set before asynchronous reading begins, so
 			// early lines are not missed and RefreshRunning sees the new process.
+			_process?.Dispose();
 			_process = p;
 			p.BeginOutputReadLine();
 			p.BeginErrorReadLine();
@@ -344,6 +345,7 @@ public partial class ValheimHomeViewModel : ObservableObject, IHomeScreen
 		if (p == null || p.HasExited) { Note("The server is not running."); return; }
 		// Set before stopping so the exit handler can tell a requested stop from the process
 		// ending on its own.
+		_restartWhenStopped = false;
 		_stopRequested = true;
 		// Note is passed so messages from the stop appear in the console; the returned result is
 		// not awaited, so this method returns at once.
@@ -640,10 +642,10 @@ public partial class ValheimHomeViewModel : ObservableObject, IHomeScreen
 	{
 		// With nothing attached, Restart behaves like Start.
 		if (_process == null || _process.HasExited) { StartSelected(); return; }
-		// Set before stopping so OnProcessExited starts the server again once the old process has
-		// exited.
-		_restartWhenStopped = true;
+		// Set after StopServer, which clears it for a plain stop, so OnProcessExited starts the
+		// server again once the old process has exited.
 		StopServer();
+		_restartWhenStopped = true;
 	}
 
 	/// <summary>Valheim console has no list command, so this must stay an honest answer instead of a typed command.</summary>
