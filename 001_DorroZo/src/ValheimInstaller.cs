@@ -335,7 +335,7 @@ internal static class ValheimInstaller
         startText += "echo Starting the Valheim dedicated server. Press CTRL+C to stop.\r\n";
         startText += "echo Closing this window with the X may leave the server running.\r\n";
         // The password is included here, so the start script holds it in plain text.
-        startText += exe + " " + LaunchArguments(server) + "\r\n";
+        startText += exe + " " + LaunchArguments(server).Replace("%", "%%") + "\r\n";
         File.WriteAllText(server.StartBat, startText, Encoding.ASCII);
         string beta = BetaArgument(server);
         // Runs the update in the steamcmd folder, installing into the server folder next to it. If
@@ -483,7 +483,9 @@ internal static class ValheimInstaller
     /// </summary>
     private static string Quote(string value)
     {
-        return "\"" + value.Replace("\"", "") + "\"";
+        string text = value.Replace("\"", "");
+        int trailing = text.Length - text.TrimEnd('\\').Length;
+        return "\"" + text + new string('\\', trailing) + "\"";
     }
 
     /// <summary>
