@@ -84,6 +84,7 @@ public partial class ValheimModsViewModel : ObservableObject
         Busy = true;
         var newer = new List<string>();
         var unknown = 0;
+        var failed = 0;
         try
         {
             foreach (var pkg in installed)
@@ -97,9 +98,9 @@ public partial class ValheimModsViewModel : ObservableObject
                 }
                 catch
                 {
-                    // A failed lookup for one package counts as unknown rather than aborting the
+                    // A failed lookup for one package is counted as failed rather than aborting the
                     // whole check.
-                    unknown++;
+                    failed++;
                     continue;
                 }
 
@@ -117,14 +118,16 @@ public partial class ValheimModsViewModel : ObservableObject
                     newer.Add($"{pkg.Namespace}-{pkg.Name} {pkg.Version} → {latest}");
             }
 
-            // The unknown count is mentioned only when nothing is listed as newer.
-            Status = newer.Count == 0
-                ? "Installed packages match Thunderstore."
+            // The unknown count is mentioned only when nothing is listed as newer, and the failed
+            // count whenever there is one.
+            Status = (newer.Count == 0
+                ? (failed == 0 ? "Installed packages match Thunderstore." : "No newer package was found.")
                   + (unknown == 0
                       ? ""
                       : $" {unknown} have no saved version, so Find new mods is how to replace them.")
                 : "Newer on Thunderstore: " + string.Join("; ", newer)
-                  + ". Find new mods installs the current package.";
+                  + ". Find new mods installs the current package.")
+                + (failed == 0 ? "" : $" {failed} could not be checked on Thunderstore.");
         }
         finally
         {
@@ -191,6 +194,7 @@ public partial class ValheimModsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            Load();
             Status = ex.Message;
         }
         finally
@@ -216,26 +220,33 @@ public partial class ValheimModsViewModel : ObservableObject
             return;
 
         var copied = 0;
-        // Each package folder fully replaces any folder of the same name at the destination, so
-        // old files inside it do not linger.
-        foreach (var dir in Directory.EnumerateDirectories(from))
+        try
         {
-            var dest = Path.Combine(to, Path.GetFileName(dir));
-            if (Directory.Exists(dest))
-                Directory.Delete(dest, recursive: true);
-            ClientModsForm.CopyTree(dir, dest);
-            copied++;
-        }
+            // Each package folder fully replaces any folder of the same name at the destination, so
+            // old files inside it do not linger.
+            foreach (var dir in Directory.EnumerateDirectories(from))
+            {
+                var dest = Path.Combine(to, Path.GetFileName(dir));
+                if (Directory.Exists(dest))
+                    Directory.Delete(dest, recursive: true);
+                ClientModsForm.CopyTree(dir, dest);
+                copied++;
+            }
 
-        // Only top-level dlls are copied alongside the folders, and each overwrites its
-        // counterpart; other loose files are left behind.
-        foreach (var file in Directory.EnumerateFiles(from, "*.dll"))
+            // Only top-level dlls are copied alongside the folders, and each overwrites its
+            // counterpart; other loose files are left behind.
+            foreach (var file in Directory.EnumerateFiles(from, "*.dll"))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), overwrite: true);
+                copied++;
+            }
+
+            Status = $"Copied {copied} plugin item(s) into {to}. Restart Valheim. r2modman or Gale may still be how the player manages that folder.";
+        }
+        catch (Exception ex)
         {
-            File.Copy(file, Path.Combine(to, Path.GetFileName(file)), overwrite: true);
-            copied++;
+            Status = $"Copied {copied} plugin item(s) into {to} before stopping: {ex.Message}";
         }
-
-        Status = $"Copied {copied} plugin item(s) into {to}. Restart Valheim. r2modman or Gale may still be how the player manages that folder.";
     }
 
     /// <summary>
