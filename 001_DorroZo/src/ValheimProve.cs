@@ -551,7 +551,7 @@ internal static class ValheimProve
         // Returns 0 when every kept check holds; otherwise a failed launch's own code takes
         // priority, and any other failure gives 8.
         return launched == 0 && saveKept && batKept && !exportSecret && server.Port == remembered
-            && afterSetting.Contains("-port " + remembered) && afterShipped.Length == shippedBytes
+            && afterSetting.Contains("-port " + remembered) && afterShipped.Length == shippedBytes && afterShipped.LastWriteTimeUtc == shippedWrite
             ? 0 : launched != 0 ? launched : 8;
     }
 
