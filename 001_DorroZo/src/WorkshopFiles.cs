@@ -207,7 +207,7 @@ internal static class WorkshopFiles
 
     /// <summary>
     /// Edits GameUserSettings.ini in place: other lines are kept, a [ServerSettings] header is made
-    /// sure of, and the first ActiveMods= line is replaced or a new one appended at the end.
+    /// sure of, and the first ActiveMods= line is replaced or a new one added under that header.
     /// </summary>
     private static void WriteArkMods(WorkshopServer server, List<string> ids)
     {
@@ -237,7 +237,8 @@ internal static class WorkshopFiles
         }
         if (!replaced)
         {
-            lines.Add(modsLine);
+            var group = lines.FindIndex(line => line.Trim().Equals("[ServerSettings]", StringComparison.OrdinalIgnoreCase));
+            lines.Insert(group + 1, modsLine);
         }
         File.WriteAllLines(ini, lines);
     }
@@ -404,7 +405,7 @@ internal static class WorkshopFiles
     /// </summary>
     private static async Task<int> Run(string file, string args, string work, IProgress<string> log, CancellationToken cancel)
     {
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = new ProcessStartInfo
             {
@@ -425,7 +426,15 @@ internal static class WorkshopFiles
         // them.
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        await process.WaitForExitAsync(cancel);
+        try
+        {
+            await process.WaitForExitAsync(cancel);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(true); } catch { }
+            throw;
+        }
         return process.ExitCode;
     }
 
