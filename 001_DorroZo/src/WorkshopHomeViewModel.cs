@@ -350,6 +350,7 @@ internal partial class WorkshopHomeViewModel : ObservableObject, IHomeScreen
         _restartWhenStopped = false;
         // Cleared before EndBoot and RefreshRunning so both see the server as stopped, and before
         // any restart so StartProcess can assign the new process.
+        _process?.Dispose();
         _process = null;
         EndBoot();
         RefreshRunning();
@@ -443,9 +444,11 @@ internal partial class WorkshopHomeViewModel : ObservableObject, IHomeScreen
     [RelayCommand]
     private void Restart()
     {
-        // OnExit reads this flag when the process ends and launches a fresh one.
-        _restartWhenStopped = true;
+        // OnExit reads this flag when the process ends and launches a fresh one. It is set after
+        // StopServer, which clears it for a plain stop.
+        var running = _process is { HasExited: false };
         StopServer();
+        _restartWhenStopped = running;
     }
 
     [RelayCommand]
@@ -584,6 +587,7 @@ internal partial class WorkshopHomeViewModel : ObservableObject, IHomeScreen
         var process = _process;
         // Quietly does nothing when no embedded server is running.
         if (process is null || process.HasExited) return;
+        _restartWhenStopped = false;
         // Games whose spec has no quit line get no polite request, only the kill after the wait.
         if (_game.Spec.QuitLine.Length > 0)
             SendLine(_game.Spec.QuitLine);
