@@ -235,7 +235,9 @@ internal partial class WorkshopSettingsViewModel : ObservableObject
         if (dialog.ShowDialog(System.Windows.Application.Current?.MainWindow) != true) return;
         // Deserialize returns null when the file holds the JSON literal null, which the next check
         // rejects.
-        var incoming = System.Text.Json.JsonSerializer.Deserialize<WorkshopServer>(File.ReadAllText(dialog.FileName));
+        WorkshopServer? incoming;
+        try { incoming = System.Text.Json.JsonSerializer.Deserialize<WorkshopServer>(File.ReadAllText(dialog.FileName)); }
+        catch (System.Text.Json.JsonException) { incoming = null; }
         // The GameId must equal this spec's Id, so an export made for another game is turned away.
         if (incoming == null || incoming.GameId != _game.Spec.Id)
         {
