@@ -25,14 +25,27 @@ public class ZoomPresenter : Decorator
         new FrameworkPropertyMetadata(1.0,
             FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange));
 
+    private FrameworkElement? _watchedParent;
+
     public ZoomPresenter()
     {
         Loaded += (_, _) =>
         {
-            if (Parent is FrameworkElement parent)
-                parent.SizeChanged += (_, _) => InvalidateMeasure();
+            if (_watchedParent != null)
+                _watchedParent.SizeChanged -= OnParentSizeChanged;
+            _watchedParent = Parent as FrameworkElement;
+            if (_watchedParent != null)
+                _watchedParent.SizeChanged += OnParentSizeChanged;
+        };
+        Unloaded += (_, _) =>
+        {
+            if (_watchedParent != null)
+                _watchedParent.SizeChanged -= OnParentSizeChanged;
+            _watchedParent = null;
         };
     }
+
+    private void OnParentSizeChanged(object sender, SizeChangedEventArgs e) => InvalidateMeasure();
 
     public double Scale
     {
