@@ -812,10 +812,11 @@ public partial class EditorViewModel : ObservableObject
             foreach (var item in chosenItems) if (item.Row != null) { applied[item.Row] = item.Row.Value; item.Row.Value = item.Value; }
             if (applied.Count > 0 && !SaveAll(announce: false))
             {
-                // A refused or failed save puts the old values back and deletes the backup, which
-                // is not needed since nothing was written.
+                // A refused or failed save puts the old values back, copies the files back from the
+                // backup, since a failed save may have written the ini already, and deletes it.
                 foreach (var (row, before) in applied) row.Value = before;
                 RefreshAfterEdit();
+                RestoreImportBackup(folder);
                 Directory.Delete(folder, true);
                 return;
             }

@@ -374,6 +374,9 @@ internal sealed class EditorForm : Form
         PaintList(_iniList);
         PaintList(_luaList);
         PaintList(_expList);
+        PaintList(_zombieList);
+        PaintList(_lootList);
+        PaintList(_carList);
 
         // The tooltip is owner drawn. Popup fixes its width and Draw paints the background, a
         // border and word-wrapped text.
@@ -1060,8 +1063,10 @@ internal sealed class EditorForm : Form
                         pair.Key.Value = pair.Value;
                     }
                     ReloadEditors();
-                    // The save was refused or failed before any file changed, so the new backup is
-                    // deleted. The last-import pointer still names the previous import's backup.
+                    // The save was refused or failed, so the files are copied back from the new
+                    // backup, which is then deleted. The last-import pointer still names the
+                    // previous import's backup.
+                    RestoreImportBackup(backup);
                     Directory.Delete(backup, true);
                     return;
                 }
@@ -3023,6 +3028,10 @@ internal sealed class EditorForm : Form
                 hit.Correct?.Invoke();
             }
             // Reload the boxes so the screen matches what will be saved.
+            if (_iniCurrent is not null)
+            {
+                _iniValue.Load(_iniCurrent);
+            }
             if (_expCurrent is not null)
             {
                 _expValue.Load(_expCurrent);
