@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace DorroZo
 {
@@ -165,11 +166,13 @@ namespace DorroZo
             string b = target.Trim();
             // Settles words and booleans, so True equals true without any number parsing.
             if (a.Equals(b, StringComparison.OrdinalIgnoreCase)) return true;
-            // Both sides are parsed with the current culture's number format. Target 0.0 and value
+            // Both sides are parsed with the invariant culture's number format. Target 0.0 and value
             // 0 give a difference of 0, below 0.001, so they count as the same. Target 0.65 and
             // value 0.6 differ by 0.05 and stay amber. If either side is not a number, the values
             // count as different.
-            return double.TryParse(a, out double x) && double.TryParse(b, out double y) && Math.Abs(x - y) < 0.001;
+            return double.TryParse(a, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double x)
+                && double.TryParse(b, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double y)
+                && Math.Abs(x - y) < 0.001;
         }
 
         /// <summary>
