@@ -66,7 +66,7 @@ public sealed class WorkshopMod
         if (MissingRequires.Count > 0) parts.Add("missing " + string.Join(", ", MissingRequires));
         // The short tag re-tests Problem's conditions in the same order: an id without mod ids,
         // then a missing id, otherwise the build case.
-        if (Problem.Length > 0) parts.Add(HasWorkshopId && ModIds.Count == 0 ? "not enabled" : !HasWorkshopId ? "no workshop id" : "Build 41 only");
+        if (Problem.Length > 0) parts.Add(HasWorkshopId && ModIds.Count == 0 ? "not enabled" : !HasWorkshopId && ModIds.Count > 0 ? "no workshop id" : "Build 41 only");
         return string.Join(" · ", parts) + "   " + Summary;
     }
 
