@@ -151,5 +151,17 @@ public class InstallTests
         Assert.Equal(["5", "7"], File.ReadAllLines(Path.Combine(server.ServerDir, "solvirel-workshop.txt")));
         Assert.Equal("ServerModSetup(\"5\")", File.ReadAllLines(Path.Combine(server.ServerDir, "mods", "dedicated_server_mods_setup.lua"))[0]);
         await Assert.ThrowsAsync<InvalidOperationException>(() => WorkshopFiles.DownloadWorkshopAsync(spec, server, ["0"], new Collect<string>(), CancellationToken.None));
+
+        var ark = new WorkshopSpec
+        {
+            Id = spec.Id, Name = spec.Name, ThemeId = spec.ThemeId, ServerAppId = spec.ServerAppId, WorkshopAppId = spec.WorkshopAppId,
+            Kind = WorkshopKind.Ark, StartFiles = spec.StartFiles, Port = spec.Port, Protocol = spec.Protocol, ReadyLine = spec.ReadyLine, SaveFolder = spec.SaveFolder, ModNote = ""
+        };
+        var arkServer = new WorkshopServer { GameId = ark.Id, InstallRoot = server.InstallRoot, WorkshopIds = ["9"] };
+        var ini = Path.Combine(arkServer.ServerDir, "ShooterGame", "Saved", "Config", "WindowsServer", "GameUserSettings.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
+        File.WriteAllLines(ini, ["[ServerSettings]", "MaxPlayers=10", "[SessionSettings]", "SessionName=A"]);
+        WorkshopFiles.WriteModList(ark, arkServer);
+        Assert.Equal(["[ServerSettings]", "ActiveMods=9", "MaxPlayers=10", "[SessionSettings]", "SessionName=A"], File.ReadAllLines(ini));
     }
 }

@@ -44,6 +44,9 @@ public class PalworldTests
 
         Assert.Equal(("\"North\"", "8300", "1.000000"), (values["ServerName"], values["PublicPort"], values["ExpRate"]));
         Assert.Equal(server.InstallRoot, PalworldInstaller.Remembered()?.InstallRoot);
+        File.WriteAllText(server.IniPath, File.ReadAllText(server.IniPath).Replace("PublicPort=", "PublicPort= "));
+        PalworldInstaller.WriteSettings(server);
+        Assert.Equal("8300", PalworldSettingsFile.ReadValues(File.ReadAllText(server.IniPath))["PublicPort"]);
     }
 
     [Fact]

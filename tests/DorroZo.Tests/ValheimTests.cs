@@ -32,6 +32,11 @@ public class ValheimTests
         var backup = ValheimTransfer.BackupWorld(server);
         Assert.True(File.Exists(Path.Combine(backup, "world", "Dedicated.db")) && File.Exists(Path.Combine(backup, "Start-Valheim.bat")));
         Assert.Throws<InvalidDataException>(() => ValheimTransfer.ReadImport(server, server.StartBat));
+
+        server.Password = "100%sure";
+        ValheimInstaller.WriteLaunchFiles(server);
+        Assert.Contains("-password \"100%%sure\"", File.ReadAllText(server.StartBat));
+        Assert.Contains("-savedir \"D:\\\\\" -saveinterval", ValheimInstaller.LaunchArguments(new ValheimServer { SaveDir = @"D:\" }));
     }
 
     [Fact]

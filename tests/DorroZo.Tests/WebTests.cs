@@ -15,6 +15,7 @@ public sealed class WebTests : IDisposable
     private readonly HttpListener _listener = new();
     private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorrozo-web-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly string _host;
+    private readonly List<string> _bodies = [];
 
     public WebTests()
     {
@@ -30,6 +31,8 @@ public sealed class WebTests : IDisposable
             while (_listener.IsListening)
             {
                 var context = await _listener.GetContextAsync();
+                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                lock (_bodies) _bodies.Add(body);
                 var file = Path.Combine(_root, context.Request.Url!.AbsolutePath.Trim('/'), "index");
                 context.Response.StatusCode = File.Exists(file) ? 200 : 404;
                 if (File.Exists(file)) await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file));
@@ -101,11 +104,14 @@ public sealed class WebTests : IDisposable
         var server = new PalworldServer { InstallRoot = Path.Combine(_root, "palworld") };
         Directory.CreateDirectory(Path.GetDirectoryName(server.IniPath)!);
         File.WriteAllText(server.IniPath, "[/Script/Pal.PalGameWorldSettings]\r\nOptionSettings=(RESTAPIEnabled=True,RESTAPIPort=" + new Uri(_host).Port + ",AdminPassword=\"pw\")\r\n");
-        Serve("/v1/api/players", "{\"players\": [{\"name\": \"Ann\", \"userId\": \"steam_1\"}, {\"name\": \"\", \"userId\": \"steam_2\"}]}");
+        Serve("/v1/api/players", "{\"players\": [{\"name\": \"Ann\", \"userId\": \"steam_1\"}, {\"name\": \"\", \"userId\": \"steam_2\"}, {\"name\": \"Ann Lee\", \"userId\": \"steam_3\"}]}");
         Serve("/v1/api/save", "");
+        Serve("/v1/api/kick", "");
 
-        Assert.Equal(["Ann", "steam_2"], await PalworldRest.PlayerNamesAsync(server));
+        Assert.Equal(["Ann", "steam_2", "Ann Lee"], await PalworldRest.PlayerNamesAsync(server));
         Assert.Equal("REST 200 /v1/api/save", await PalworldRest.TryCommandAsync(server, "/Save"));
+        Assert.Equal("REST 200 /v1/api/kick", await PalworldRest.TryCommandAsync(server, "KickPlayer Ann Lee"));
+        lock (_bodies) Assert.Equal("{\"userid\":\"steam_3\"}", _bodies[^1]);
         File.WriteAllText(server.IniPath, "OptionSettings=(RESTAPIEnabled=False)");
         Assert.Null(await PalworldRest.TryCommandAsync(server, "Save"));
     }
