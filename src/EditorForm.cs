@@ -2631,8 +2631,8 @@ internal sealed class EditorForm : Form
             if (list.Items[e.Index] is CategoryHeader header)
             {
                 // Headers expand and collapse by clicking.
-                using var header_background = new SolidBrush(Color.FromArgb(32, 32, 32));
-                e.Graphics.FillRectangle(header_background, e.Bounds);
+                using var headerBackground = new SolidBrush(Color.FromArgb(32, 32, 32));
+                e.Graphics.FillRectangle(headerBackground, e.Bounds);
                 var headerBounds = new Rectangle(e.Bounds.X + 8, e.Bounds.Y, Math.Max(0, e.Bounds.Width - 12), e.Bounds.Height);
                 var markPrefix = header.Open ? "▾  " : "▸  ";
                 TextRenderer.DrawText(
@@ -3006,9 +3006,9 @@ internal sealed class EditorForm : Form
         }
         // When any hit can turn off its block, Yes runs those corrections, No saves as is, and
         // Cancel stops. Otherwise only OK or Cancel is offered.
-        bool bothMakeItFive = hits.Any(hit => hit.Correct is not null);
+        bool canCorrect = hits.Any(hit => hit.Correct is not null);
         string body = string.Join("\r\n\r\n", hits.Select(hit => hit.Message));
-        if (!bothMakeItFive)
+        if (!canCorrect)
         {
             body += "\r\n\r\nSave these changes anyway?";
             return MessageBox.Show(this, body, "These changes will not do anything", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK;

@@ -57,9 +57,9 @@ static class ReforgerInstaller
 
         if (File.Exists(LastPath))
         {
-            var remembered_root = File.ReadAllText(LastPath).Trim();
-            if (remembered_root.Length > 0)
-                remembered.InstallRoot = remembered_root;
+            var rememberedRoot = File.ReadAllText(LastPath).Trim();
+            if (rememberedRoot.Length > 0)
+                remembered.InstallRoot = rememberedRoot;
         }
 
         if (remembered.InstallRoot.Length > 0 && File.Exists(remembered.SettingsPath))

@@ -69,10 +69,10 @@ internal static class ReforgerProve
 
         // AutoFlush puts every logged line on disk at once, so the log stays complete even if a
         // later step throws.
-        using var log2 = new StreamWriter(log, false, Encoding.UTF8) { AutoFlush = true };
+        using var logWriter = new StreamWriter(log, false, Encoding.UTF8) { AutoFlush = true };
         // Note records a named result and latches failed to true on any false; a later true never
         // clears it.
-        void Note(string name, bool ok) { log2.WriteLine(name + ": " + ok); if (!ok) failed = true; }
+        void Note(string name, bool ok) { logWriter.WriteLine(name + ": " + ok); if (!ok) failed = true; }
         try
         {
             // Wipes any earlier run so every check starts from an empty install folder.
@@ -186,14 +186,14 @@ internal static class ReforgerProve
 
             // One short attached start, to prove the real executable opens its config
             // and the profile, through the same code path Start uses.
-            NoteLive(log2);
+            NoteLive(logWriter);
             // Checked after NoteLive, so a server it started but did not stop counts as a failure.
             Note("live server not left running", ProcessCount() == queueBefore);
         }
         catch (Exception ex)
         {
             // An exception ends the checks early but still reaches the restore step.
-            log2.WriteLine("error: " + ex.GetType().Name + " " + ex.Message);
+            logWriter.WriteLine("error: " + ex.GetType().Name + " " + ex.Message);
             failed = true;
         }
         finally
@@ -206,7 +206,7 @@ internal static class ReforgerProve
             Restore(arma, armaBefore);
             Restore(remember, rememberBefore);
             Restore(wizard, wizardBefore);
-            log2.WriteLine(failed ? "FAILED" : "OK");
+            logWriter.WriteLine(failed ? "FAILED" : "OK");
         }
 
         return failed ? 1 : 0;

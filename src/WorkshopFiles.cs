@@ -198,9 +198,9 @@ internal static class WorkshopFiles
                 File.WriteAllText(Path.Combine(serversDir, "WorkshopDownloadConfig.json"), json);
                 break;
             case WorkshopKind.Conan:
-                var modsDir2 = Path.Combine(server.ServerDir, "ConanSandbox", "Mods");
-                Directory.CreateDirectory(modsDir2);
-                File.WriteAllLines(Path.Combine(modsDir2, "modlist.txt"), ids);
+                var conanModsDir = Path.Combine(server.ServerDir, "ConanSandbox", "Mods");
+                Directory.CreateDirectory(conanModsDir);
+                File.WriteAllLines(Path.Combine(conanModsDir, "modlist.txt"), ids);
                 break;
         }
     }
@@ -459,9 +459,9 @@ internal static class WorkshopFiles
         // The first Sandbox.sbc found anywhere under Saves is loaded; with none, IgnoreLastSession
         // is true and LoadWorld is empty, so the server starts from the premade world path.
         var existing = Directory.Exists(save) ? Directory.EnumerateFiles(save, "Sandbox.sbc", SearchOption.AllDirectories).FirstOrDefault() : null;
-        var world2 = existing ?? "";
+        var loadWorld = existing ?? "";
         var ignore = existing is null ? "true" : "false";
-        var cfg = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<MyConfigDedicated>\r\n  <ServerName>" + Xml(server.ServerName) + "</ServerName>\r\n  <WorldName>Star System</WorldName>\r\n  <Pause>false</Pause>\r\n  <IgnoreLastSession>" + ignore + "</IgnoreLastSession>\r\n  <ServerPort>" + server.Port + "</ServerPort>\r\n  <Scenario>Star System</Scenario>\r\n  <PremadeCheckpointPath>" + Xml(world) + "</PremadeCheckpointPath>\r\n  <LoadWorld>" + Xml(world2) + "</LoadWorld>\r\n  <Mods />\r\n  <Banned />\r\n  <Administrators />\r\n</MyConfigDedicated>\r\n";
+        var cfg = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<MyConfigDedicated>\r\n  <ServerName>" + Xml(server.ServerName) + "</ServerName>\r\n  <WorldName>Star System</WorldName>\r\n  <Pause>false</Pause>\r\n  <IgnoreLastSession>" + ignore + "</IgnoreLastSession>\r\n  <ServerPort>" + server.Port + "</ServerPort>\r\n  <Scenario>Star System</Scenario>\r\n  <PremadeCheckpointPath>" + Xml(world) + "</PremadeCheckpointPath>\r\n  <LoadWorld>" + Xml(loadWorld) + "</LoadWorld>\r\n  <Mods />\r\n  <Banned />\r\n  <Administrators />\r\n</MyConfigDedicated>\r\n";
         File.WriteAllText(Path.Combine(data, "SpaceEngineers-Dedicated.cfg"), cfg);
         return "-console -path " + Quote(data) + " -port " + server.Port + " -maxPlayers " + server.MaxPlayers;
     }

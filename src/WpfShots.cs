@@ -30,8 +30,8 @@ internal static class WpfShots
         // The backdrop is switched off and the app background brush is painted directly, so each
         // rendered bitmap has a solid background.
         window.WindowBackdropType = WindowBackdropType.None;
-        if (window.TryFindResource("ApplicationBackgroundBrush") is Brush shelter)
-            window.Background = shelter;
+        if (window.TryFindResource("ApplicationBackgroundBrush") is Brush background)
+            window.Background = background;
 
         window.Home.SeedPreview();
         // Only this first navigation waits on the Navigated event through Go; later page changes
