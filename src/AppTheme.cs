@@ -427,10 +427,10 @@ internal static class AppTheme
         var light = lightInk.A == 0 || Rel(lightInk) < 0.45
             ? Color.FromRgb(0xFF, 0xF6, 0xEA)
             : lightInk;
-        var dark0 = Color.FromRgb(0x16, 0x12, 0x10);
+        var darkInk = Color.FromRgb(0x16, 0x12, 0x10);
 
         // Dark themes get light words, light themes dark ones.
-        var ink = dark ? light : dark0;
+        var ink = dark ? light : darkInk;
 
         // The fill starts as the accent and is tuned against the chosen ink, so the text stays
         // readable whatever the accent is.
@@ -593,9 +593,8 @@ internal static class AppTheme
             image.Freeze();
             preview = image;
 
-            var lamps = new SolidColorBrush(Color.FromArgb(0x88, 0x10, 0x06, 0x04));
-            lamps.Freeze();
-            plate = lamps;
+            plate = new SolidColorBrush(Color.FromArgb(0x88, 0x10, 0x06, 0x04));
+            plate.Freeze();
 
             var words = new SolidColorBrush(spec.Text.A == 0 ? Colors.White : spec.Text);
             words.Freeze();

@@ -63,7 +63,7 @@ public partial class HomePage : Page
 			Bind(w.ActiveHome);
 
 			// Fit once layout has run, at Loaded priority.
-			Dispatcher.BeginInvoke((Action)(() => { FitControls(); FitLog(); }),
+			Dispatcher.BeginInvoke(() => { FitControls(); FitLog(); },
 				System.Windows.Threading.DispatcherPriority.Loaded);
 		};
 
@@ -155,7 +155,7 @@ public partial class HomePage : Page
 	{
 		// Deferred to Loaded priority so the expanded panel has been measured before the pane is
 		// capped and scrolled to it.
-		Dispatcher.BeginInvoke((Action)ShowMoreButtons, System.Windows.Threading.DispatcherPriority.Loaded);
+		Dispatcher.BeginInvoke(ShowMoreButtons, System.Windows.Threading.DispatcherPriority.Loaded);
 	}
 
 	private void ShowMoreButtons()

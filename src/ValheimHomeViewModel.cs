@@ -315,7 +315,7 @@ public partial class ValheimHomeViewModel : ObservableObject, IHomeScreen
 			p.BeginErrorReadLine();
 			RefreshRunning();
 			// Queued so focus moves after the bindings updated by RefreshRunning.
-			_ui.BeginInvoke((Action)(() => FocusInputRequested?.Invoke()));
+			_ui.BeginInvoke(() => FocusInputRequested?.Invoke());
 		}
 		catch (Exception ex) { EndBoot(true); Tell(ex.Message, "Could not start"); }
 	}

@@ -229,7 +229,7 @@ internal partial class WorkshopHomeViewModel : ObservableObject, IHomeScreen
         // Without EnableRaisingEvents the Exited event never fires, and OnExit would never clear
         // _process or restart.
         process.EnableRaisingEvents = true;
-        process.Exited += (_, _) => _ui.BeginInvoke((Action)OnExit);
+        process.Exited += (_, _) => _ui.BeginInvoke(OnExit);
         // Stored before reading begins, so SendLine and the log watcher see the live process as
         // soon as output can flow.
         _process = process;
