@@ -36,7 +36,7 @@ internal sealed class Arma3Profile : IGameProfile
     /// </summary>
     public GameInstallInfo Install { get; } = new()
     {
-        AppId = "233780",
+        AppId = Arma3Installer.AppId,
         AnonymousLogin = false,
         Product = "Arma 3 Dedicated Server",
         Branches = ["public"],

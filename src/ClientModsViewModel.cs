@@ -75,7 +75,7 @@ public partial class ClientModsViewModel : ObservableObject
     }
 
     /// <summary>A finder wired to install copies straight into the client mods folder.</summary>
-    public FindModsViewModel CreateFinder() => new(_installed, () => { }, DialogOwner, OwnerHandle, "Add to client mods folder", InstallAsync, 108600, true, null);
+    public FindModsViewModel CreateFinder() => new(_installed, () => { }, DialogOwner, OwnerHandle, "Add to client mods folder", InstallAsync, WorkshopClient.GameAppId, true, null);
 
     [RelayCommand]
     void Browse()

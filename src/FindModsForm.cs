@@ -156,7 +156,7 @@ namespace DorroZo
             try
             {
                 // No cancellation is offered; the request runs until it completes or throws.
-                var found = await WorkshopClient.PopularAsync(System.Threading.CancellationToken.None, 108600);
+                var found = await WorkshopClient.PopularAsync(System.Threading.CancellationToken.None, WorkshopClient.GameAppId);
                 foreach (var mod in found) WorkshopClient.ApplyInstalledFiles(mod);
                 _found = found;
                 _resultsHeading.Text = "All-time most subscribed";
@@ -182,7 +182,7 @@ namespace DorroZo
             _showLookup = false;
             try
             {
-                var found = await WorkshopClient.SearchAsync(phrase, System.Threading.CancellationToken.None, 108600);
+                var found = await WorkshopClient.SearchAsync(phrase, System.Threading.CancellationToken.None, WorkshopClient.GameAppId);
                 foreach (var mod in found) WorkshopClient.ApplyInstalledFiles(mod);
                 _found = found;
                 ShowFound("Select one to read the page, then add it.");

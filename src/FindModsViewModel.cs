@@ -61,7 +61,7 @@ public partial class FindModsViewModel : ObservableObject
 
     public FindModsViewModel(List<WorkshopMod> installed, Action save, System.Windows.Window owner, nint handle,
         string addLabel = "Add selected to this server", Func<WorkshopMod, IProgress<string>, Task>? install = null,
-        int appId = 108600, bool checkGameBuild = true, string? doneText = null)
+        int appId = WorkshopClient.GameAppId, bool checkGameBuild = true, string? doneText = null)
     {
         _installed = installed;
         _save = save;

@@ -325,7 +325,7 @@ internal sealed class ProjectZomboidProfile : IGameProfile, IOptionalScreens
         /// <summary>
         /// This workshop id differs from the dedicated server's AppId in Install.
         /// </summary>
-        public int WorkshopAppId => 108600;
+        public int WorkshopAppId => WorkshopClient.GameAppId;
         public bool ServerMods => true;
         public bool ClientMods => true;
 
