@@ -137,14 +137,9 @@ public sealed partial class ModsViewModel : ObservableObject
                 }
             }
 
-            if (_extraModIds.Count > 0)
-            {
-                // An empty WorkshopId marks this synthetic row; WriteToIni leaves it out of
-                // WorkshopItems= and takes its ids from _extraModIds instead.
-                var row = new WorkshopMod { WorkshopId = "", Title = "Mod ids with no matching workshop item" };
-                row.ModIds.AddRange(_extraModIds);
-                _installed.Add(row);
-            }
+            // An empty WorkshopId marks the synthetic row; WriteToIni leaves it out of
+            // WorkshopItems= and takes its ids from _extraModIds instead.
+            RebuildExtraRow();
 
             Publish();
             Status = $"{workshop.Count} workshop item(s) on this server. Advanced: {_iniPath}";
@@ -157,13 +152,7 @@ public sealed partial class ModsViewModel : ObservableObject
             _extraModIds.Clear();
             var supplied = EnabledIds();
             _extraModIds.AddRange(modIds.Where(id => !supplied.Contains(id)));
-            if (_extraModIds.Count > 0)
-            {
-                var row = new WorkshopMod { WorkshopId = "", Title = "Mod ids with no matching workshop item" };
-                row.ModIds.AddRange(_extraModIds);
-                _installed.Add(row);
-            }
-
+            RebuildExtraRow();
             Publish();
             Status = $"Could not look up names: {ex.Message}";
         }
@@ -411,8 +400,21 @@ public sealed partial class ModsViewModel : ObservableObject
             }
         }
 
-        // The synthetic row is removed and rebuilt so it holds the grown _extraModIds and stays
-        // last in the list.
+        RebuildExtraRow();
+
+        // Runs again so MissingRequires reflects the rows and ids just added.
+        CheckDependencies();
+        Status = $"Added {added} workshop mod(s)."
+                 + (enabledWithoutItem == 0 ? "" : $" {enabledWithoutItem} id(s) were enabled without a workshop file, so a new machine will not download them.")
+                 + " Save mods to keep this.";
+    }
+
+    /// <summary>
+    /// The synthetic row is removed and rebuilt so it holds the current _extraModIds and stays last
+    /// in the list; with no extra ids there is none.
+    /// </summary>
+    private void RebuildExtraRow()
+    {
         _installed.RemoveAll(m => m.WorkshopId.Length == 0);
         if (_extraModIds.Count > 0)
         {
@@ -420,12 +422,6 @@ public sealed partial class ModsViewModel : ObservableObject
             row.ModIds.AddRange(_extraModIds);
             _installed.Add(row);
         }
-
-        // Runs again so MissingRequires reflects the rows and ids just added.
-        CheckDependencies();
-        Status = $"Added {added} workshop mod(s)."
-                 + (enabledWithoutItem == 0 ? "" : $" {enabledWithoutItem} id(s) were enabled without a workshop file, so a new machine will not download them.")
-                 + " Save mods to keep this.";
     }
 
     /// <summary>
