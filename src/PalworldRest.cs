@@ -275,16 +275,14 @@ internal static class PalworldRest
 
         // The whole rest is compared first, so a name with spaces can match. Otherwise the first
         // word is compared against name, user id or player id.
-        var match = players.FirstOrDefault(player =>
-            player.Name.Equals(rest, StringComparison.OrdinalIgnoreCase) ||
-            player.UserId.Equals(rest, StringComparison.OrdinalIgnoreCase) ||
-            player.PlayerId.Equals(rest, StringComparison.OrdinalIgnoreCase));
+        static bool Names(PalPlayer player, string text) =>
+            player.Name.Equals(text, StringComparison.OrdinalIgnoreCase) ||
+            player.UserId.Equals(text, StringComparison.OrdinalIgnoreCase) ||
+            player.PlayerId.Equals(text, StringComparison.OrdinalIgnoreCase);
+        var match = players.FirstOrDefault(player => Names(player, rest));
         if (match.Name is null)
         {
-            match = players.FirstOrDefault(player =>
-                player.Name.Equals(head, StringComparison.OrdinalIgnoreCase) ||
-                player.UserId.Equals(head, StringComparison.OrdinalIgnoreCase) ||
-                player.PlayerId.Equals(head, StringComparison.OrdinalIgnoreCase));
+            match = players.FirstOrDefault(player => Names(player, head));
         }
 
         string userId;
