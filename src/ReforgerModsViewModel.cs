@@ -181,9 +181,9 @@ public partial class ReforgerModsViewModel : ObservableObject
         var copied = true;
         try { System.Windows.Clipboard.SetText(list); } catch { copied = false; }
         ModUi.OpenUrl(WorkshopUrl);
-        this.Status = copied
-            ? "Players receive this list from the server. The GUIDs are copied, and the Bohemia Workshop is open so they can subscribe there. This app does not copy files into the game."
-            : "Players receive this list from the server. The GUIDs could not be copied because the clipboard is busy, but the Bohemia Workshop is open so they can subscribe there. This app does not copy files into the game.";
+        this.Status = "Players receive this list from the server. "
+            + (copied ? "The GUIDs are copied, and" : "The GUIDs could not be copied because the clipboard is busy, but")
+            + " the Bohemia Workshop is open so they can subscribe there. This app does not copy files into the game.";
     }
 
     [RelayCommand]
