@@ -199,6 +199,7 @@ internal partial class WorkshopModsViewModel : ObservableObject
             return;
         }
         server.WorkshopIds.AddRange(missing);
+        var done = "Added " + string.Join(", ", missing) + ".";
         try
         {
             await WorkshopFiles.DownloadWorkshopAsync(_game.Spec, server, missing,
@@ -206,12 +207,12 @@ internal partial class WorkshopModsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Status = ex.Message + " The ids are saved.";
+            done = ex.Message + " The ids are saved.";
         }
         // The new ids are saved whether or not the download threw.
         WorkshopFiles.Save(_game.Spec, server);
         Reload();
-        Status = "Added " + string.Join(", ", missing) + ".";
+        Status = done;
     }
 
     // Takes the digits after "id=" in a URL, or the leading digits of a plain id.
