@@ -1,6 +1,7 @@
 /*
  * Links two password boxes to the settings model: Open sets it as data context and copies its
- * passwords in, and each box's change handler writes typed text back unless that copy is running.
+ * passwords in, again whenever the model's Steam password no longer matches its box, and each
+ * box's change handler writes typed text back unless that copy is running.
  */
 namespace DorroZo;
 
@@ -18,6 +19,14 @@ public partial class Arma3SetupPage
 
     public void Open(Arma3SetupViewModel setup)
     {
+        // The model clears SteamPassword after an install, so the box is refilled when they differ.
+        if (DataContext != setup)
+            setup.PropertyChanged += (_, e) =>
+            {
+                if (DataContext == setup && e.PropertyName == nameof(setup.SteamPassword)
+                    && SteamPassword.Password != setup.SteamPassword)
+                    Sync(setup);
+            };
         DataContext = setup;
         Sync(setup);
     }
